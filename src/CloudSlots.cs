@@ -25,6 +25,7 @@ namespace WeatherOverhaul
         public float Gain;
     }
 
+#if OLDER_COPIES // older repeats of CloudQuality and CloudRegime (Clouds.cs holds the built ones)
     /// <summary>How the cloud renderer spends its budget at one quality setting.</summary>
     internal struct CloudQuality
     {
@@ -52,6 +53,8 @@ namespace WeatherOverhaul
         PolarClear,
         Blizzard,
     }
+
+#endif
 
     /// <summary>The sky's look as drawn from the selected recipes.</summary>
     internal struct SkyLook                                        // 84 bytes

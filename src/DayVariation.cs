@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace WeatherOverhaul
+namespace BrateRix.Shared
 {
     /// <summary>
     /// Five independent values, one set per in-game day, held for that whole day.

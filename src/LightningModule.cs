@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
-using BrateRix.Shared.DayVariations;
-using BrateRix.Utils;
-using BrateRix.Utils.Patch;
+using BrateRix.Shared;
+using static BrateRix.Shared.DayVariations;
 using Unity.Mathematics;
 using UnityEngine;
 using Random = Unity.Mathematics.Random;

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Unity.Mathematics;
-using BrateRix.Shared.DayVariations;
-using BrateRix.Utils;
+using BrateRix.Shared;
+using static BrateRix.Shared.DayVariations;
 using Random = Unity.Mathematics.Random;
 
 namespace WeatherOverhaul

@@ -1,4 +1,5 @@
 using System;
+using BrateRix.Shared;
 using Unity.Mathematics;
 
 namespace WeatherOverhaul;

@@ -1,3 +1,5 @@
+using WeatherOverhaul;
+
 namespace BrateRix.Shared
 {
     /// <summary>Keeps a post-processing fog switch off (or forced on) while engaged,

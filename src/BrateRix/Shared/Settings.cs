@@ -667,10 +667,12 @@ namespace BrateRix.Shared
         private readonly List<Func<IEnumerable<(ConfigEntryBase entry, object value)>>> _presets = new List<Func<IEnumerable<(ConfigEntryBase entry, object value)>>>();
     }
 
+#if OLDER_COPIES // repeat of PresetChange (PresetPlan.cs holds the built one)
     sealed class PresetChange
     {
         public string Section, Key;
         public string From, To;                      // text, for display
         public ChangeKind Kind;
     }
+#endif
 }
