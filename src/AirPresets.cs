@@ -17,8 +17,8 @@ internal static class AirPresets
     public static AtmosphereParams Base(AirStyle style)
     {
         var p = AtmospherePresets.Earth;
-        // Every style but Northern gets the Earth preset unchanged.
-        if (style != AirStyle.Northern) return p;
+        // Every style but North gets the Earth preset unchanged.
+        if (style != AirStyle.North) return p;
         p.Ozone *= NorthOzone;
         // Mie scattering and absorption are scaled by the same 0.6, keeping their ratio.
         p.MieScattering *= NorthMie;

@@ -1,3 +1,5 @@
+using BrateRix.Shared;
+
 namespace WeatherOverhaul;
 
 internal static class BiomeStorms

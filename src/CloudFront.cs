@@ -16,6 +16,8 @@ namespace WeatherOverhaul
         public FrontState State => _planner.State;
         public CloudRegime NextRegime { get; private set; }
         public string? NextEnvironment { get; private set; }
+        /// The predicted weather's params, as captured when the approach began.
+        public CloudParams Next => _next;
 
         public bool Fronting => _planner.State.Stage != FrontStage.None;
 

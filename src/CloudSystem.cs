@@ -245,7 +245,7 @@ namespace WeatherOverhaul
 
             // Flashes are timed on the scaled clock, like the planner's Tick.
             _flashes.Bolt(Time.time, x, y, z, radius, peak, strokes, gap,
-                bolt ? FlashSource.LightningBolt : FlashSource.LightningCandidate);
+                bolt ? FlashSource.Bolt : FlashSource.InCloud);
         }
 
         /// <summary>
@@ -750,7 +750,7 @@ namespace WeatherOverhaul
             // The evolving forms' drift, for the cumulus regimes, unless evolution is frozen.
             float cumulusDrift = 1f;
             float congestusDrift = 1f;
-            if (regime == CloudRegime.Puffy || regime == CloudRegime.Broken)
+            if (regime == CloudRegime.Fair || regime == CloudRegime.Broken)
             {
                 if (!WeatherDiagnostics.CloudEvolveFreeze)
                 {
@@ -944,7 +944,7 @@ namespace WeatherOverhaul
             float evolveFine = evolveFrozen ? _evolveFineDrawn : EvolvePhase(1.7);
             // The threshold is in turns. At rate 1 a day is 0.15 turns, so 0.00002 turns is about
             // 11.5 s of a 1,200 s day.
-            if (Mathf.Abs(evolve - _evolveDrawn) > 0.00002f || WeatherDiagnostics.CloudMapEveryFrame)
+            if (Mathf.Abs(evolve - _evolveDrawn) > 0.00002f || WeatherDiagnostics.CloudMapsEveryFrame)
             {
                 snapped = true;
             }

@@ -29,5 +29,8 @@ namespace WeatherOverhaul
         public float FogDensity;
         public float WindMin;
         public float WindMax;
+
+        /// <summary>The game's own cloud cover for the environment (m_rainCloudAlpha), 0 to 1.</summary>
+        public float GameClouds;
     }
 }

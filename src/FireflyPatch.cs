@@ -554,7 +554,7 @@ namespace WeatherOverhaul
         {
             on = Vector3.zero;
             if (an.Collider == null) return false;
-            if (an.What == FireflyAnchor.Kind.Trunk)
+            if (an.What == FireflyAnchor.Kind.Tree)
             {
                 // From the open: down through the canopy finds only a thin trunk.
                 float a = UnityEngine.Random.value * Mathf.PI * 2f;

@@ -96,7 +96,7 @@ internal sealed class GameForecast
 			{
 				var p = cam.transform.position;
 				bool ashlands = WorldGenerator.IsAshlands(p.x, p.z);
-				bool deepnorth = WorldGenerator.IsDeepnorth(p.x, p.y);
+				bool deepnorth = WorldGenerator.IsDeepnorth(p.x, p.z);
 				// Later matching entries win, so the last override in the list decides.
 				foreach (var entry in list)
 				{

@@ -258,7 +258,7 @@ internal sealed class GroundSnow : IDisposable
     }
     public void Update(
        Vector3 center, Vector3 wind, float strength,
-       float intensity, bool enabled, float dt, SnowOcclusion support)
+       float intensity, bool enabled, float dt, SupportField support)
     {
         root.transform.position = Vector3.zero;
         if (!enabled)

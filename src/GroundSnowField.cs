@@ -147,7 +147,7 @@ internal sealed class GroundSnowField : IDisposable
         cursor = (cursor + 1) % values.Length;
         return result;
     }
-    public void Update(Vector3 center, SnowOcclusion support)
+    public void Update(Vector3 center, SupportField support)
     {
         int shiftX = Mathf.FloorToInt(center.x / Cell) - Side / 2;
         int shiftZ = Mathf.FloorToInt(center.z / Cell) - Side / 2;

@@ -10,8 +10,8 @@ namespace WeatherOverhaul
     /// replaced by the colour the sky shows at the horizon, and the fog toward
     /// the sun by the sky's colour in that direction. Both are read back from
     /// the horizon texture, weighted by the current sun and moon light and
-    /// matched to the luminance the game measured. Applied says the game's
-    /// colours stand down.
+    /// matched to the luminance the game measured, keeping the game's share
+    /// of its own fog colours. Applied says the game's colours stand down.
     /// </summary>
     internal sealed class HorizonFog : IDisposable
     {
@@ -26,6 +26,7 @@ namespace WeatherOverhaul
         private SkyLight _light;
         private float _vanillaLuminance;
         private float _overcast;
+        private float _gameShare;
         private bool _pending, _warned;
         private readonly Action _apply;
         private readonly HandlerFailure _failure = new HandlerFailure();
@@ -100,9 +101,10 @@ namespace WeatherOverhaul
         /// <summary>Rethrows what the handler last threw: its throws stay, for the module to see.</summary>
         public void ThrowIfFailed() { _failure.ThrowIfFailed("the horizon fog's handler"); }
 
-        public void Set(SkyLight light, float vanillaLuminance, float overcast)
+        /// <param name="gameShare">How much of the game's own fog colours the fog keeps (HeightFog.GameLightShare).</param>
+        public void Set(SkyLight light, float vanillaLuminance, float overcast, float gameShare)
         {
-            _light = light; _vanillaLuminance = vanillaLuminance; _overcast = overcast;
+            _light = light; _vanillaLuminance = vanillaLuminance; _overcast = overcast; _gameShare = gameShare;
         }
 
         public void Request(RenderTexture horizon)
@@ -157,8 +159,10 @@ namespace WeatherOverhaul
             // stand.
             Applied = Active && Have;
             if (!Applied) return;
-            RenderSettings.fogColor = Gamma(Ring);
-            Shader.SetGlobalColor(SunFogColorId, Gamma(TowardLight));
+            // The game's share of its own fog stays in, so far land runs into the horizon.
+            float share = EnvManFogPatch.Have ? _gameShare : 0f;
+            RenderSettings.fogColor = Color.Lerp(Gamma(Ring), EnvManFogPatch.VanillaFog, share);
+            Shader.SetGlobalColor(SunFogColorId, Color.Lerp(Gamma(TowardLight), EnvManFogPatch.VanillaSunFog, share));
         }
 
         private static Rgb ToRgb(Color c) { return new Rgb(c.r, c.g, c.b); }

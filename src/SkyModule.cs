@@ -39,13 +39,13 @@ internal sealed class SkyModule : IWeatherModule
     private HardwareTier _tier;
     private readonly AtmosphereBlender _ownAir = new AtmosphereBlender();
     private readonly SkyExposure _exposure = new SkyExposure();
-    private readonly SkyExposure _cloudMatch = new SkyExposure(maxDarken: 0.05f, maxBrighten: 400f);
+    private readonly SkyExposure _cloudMatch = new SkyExposure(min: 0.05f, max: 400f);
     /// <summary>
     /// Starts at 1 until the first Tick computes a settings factor.
     /// </summary>
     private float _settings = 1f;
-    private readonly SkyTintPair _tints = new SkyTintPair(clamped: false);
-    private readonly SkyTintPair _cloudTints = new SkyTintPair(clamped: true);
+    private readonly SkyTintPair _tints = new SkyTintPair(smooth: false);
+    private readonly SkyTintPair _cloudTints = new SkyTintPair(smooth: true);
     private float _dayHue = 1f;
 
     public SkyModule(

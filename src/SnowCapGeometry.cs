@@ -30,16 +30,18 @@ internal static class SnowCapGeometry {
     /// <param name="workspace">Pooled arrays reused between builds. None of them
     /// survive the build, so one instance can serve a later cap. It is never
     /// shared concurrently: the busy guard below throws if that is attempted.</param>
+    /// <param name="up">The up component of the rock's visible surface per column (read back
+    /// from the support render), or null to judge the slope from the heights alone.</param>
     public static IEnumerator BuildSteps(float[] support, int nx, int nz, Vector3 origin,
         float dx, float dz, float depth, Transform space, Action<Mesh> done,
-        Workspace workspace = null) {
+        Workspace workspace = null, float[] up = null) {
         var ws = workspace ?? new Workspace();
         // A workspace that is already in use by a build that has not finished is refused, because
         // both builds would clear and refill the same pooled arrays and lists.
         if (ws.Busy)
             throw new InvalidOperationException("Build snow caps one at a time within their workspace");
         ws.Busy = true;
-        var steps = Steps(support, nx, nz, origin, dx, dz, depth, space, done, ws);
+        var steps = Steps(support, nx, nz, origin, dx, dz, depth, space, done, ws, up);
         // The finally also runs when the caller abandons the enumerator early. Disposing the inner
         // steps then lets their own finally destroy a half-built mesh, and the workspace is marked
         // free again.
@@ -52,6 +54,8 @@ internal static class SnowCapGeometry {
     /// grow, so after the largest cap nothing else is allocated.</summary>
     internal sealed class Workspace {
         internal float[] Heights, Support;
+        internal Vector3[] ShapeNormals;      // the visible surface's normals, per column
+        internal float[] ShapeUp;             // their up components, handed back to BuildSteps
         internal float[] Contour, Distance, RowSum, RowWeight, Raised;
         internal Vector3[] Vertices;
         internal Vector2[] UV;
@@ -91,7 +95,7 @@ internal static class SnowCapGeometry {
         public int GetHashCode(long key) => (int)(key * -7046029254386353131L >>> 32); // golden ratio, spread bits
     }
     static IEnumerator Steps(float[] sampled, int nx, int nz, Vector3 origin,
-        float dx, float dz, float depth, Transform space, Action<Mesh> done, Workspace ws) {
+        float dx, float dz, float depth, Transform space, Action<Mesh> done, Workspace ws, float[] up) {
         var a = new Cap { sampled = sampled, nx = nx, space = space };
         a.n = a.nx * nz;
         a.support = SnowCapGeometry.Workspace.Take(ref ws.Support, a.n);
@@ -111,8 +115,12 @@ internal static class SnowCapGeometry {
                             a.support[i] = float.NaN;
                 float slope = a.Gradient(i, 1, x > 0, x + 1 < nx, dx), curve = a.Gradient(i, nx, z > 0, z + 1 < nz, dz);
                 // This is the up component of the unit surface normal, built from the two central
-                // differences. Below 0.45 the ground is too steep to hold snow.
-                if (1f / Mathf.Sqrt(1f + slope * slope + curve * curve) < 0.45f) a.support[i] = float.NaN;
+                // differences, or the rock's own visible normal where one was read back (a zero
+                // normal, nothing seen, falls back to the differences). Below 0.45 the ground is
+                // too steep to hold snow.
+                float facing = 1f / Mathf.Sqrt(1f + slope * slope + curve * curve);
+                if (up != null && up[i] != 0f && !float.IsNaN(up[i])) facing = up[i];
+                if (facing < 0.45f) a.support[i] = float.NaN;
             }
             // The grid yields every 16 rows here and in the passes below, which keeps each step
             // bounded on large grids.

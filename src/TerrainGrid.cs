@@ -62,7 +62,7 @@ internal sealed class TerrainGrid
         _demanded = false;
 
         var decision = _policy.Decide(player.x, player.z, _layoutVersion, false, Time.realtimeSinceStartup);
-        if (decision == RescanDecision.Keep) return;
+        if (decision == RescanDecision.None) return;
 
         var snap = Sample(player);
         // With no heightmap under the player nothing is started, so the policy is asked again on

@@ -45,6 +45,26 @@ namespace WeatherOverhaul
         public float Near, NearReach;
         public Texture FogSky;
         public Texture FogSkyRing;
+        public Texture FogSkyLit;
         public Vector4 FogSkyParams;
+        public Texture AirTable;
+        public Texture AirHorizon;
+        public Vector4 AirTableParams;
+
+        // The game's sky fog: its level, its height band on the skybox and its share behind.
+        public float GameSky, GameSkyMin, GameSkyMax;
+        public float GameSkyBehind;
+        // The camera's cloud layer data, so the volume sees the deck it sits in.
+        public Texture CloudData;
+
+        // The lamps' glow in the haze, 0 none.
+        public float LampGlow;
+        // The day's dust and the gaps of light on the ground.
+        public float Dust, GapShare, GapLowLight, GapShade;
+        public ShaftTuning Tuning;
+        // The ground under the camera, never below the water.
+        public float Ground;
+        public bool Night;
+        public bool Roofed;
     }
 }

@@ -51,6 +51,22 @@ namespace WeatherOverhaul
         private static readonly int ShaftGlareId = Shader.PropertyToID("_WO_ShaftGlare");
         private static readonly int ShaftStrengthId = Shader.PropertyToID("_WO_ShaftStrength");
         private static readonly int GameLightId = Shader.PropertyToID("_WO_VolGameLight");
+        private static readonly int BlueNoiseId = Shader.PropertyToID("_WO_VolBlueNoise");
+        private static readonly int FogSkyLitId = Shader.PropertyToID("_WO_FogSkyLit");
+        private static readonly int AirTableId = Shader.PropertyToID("_WO_AirTable");
+        private static readonly int AirHorizonId = Shader.PropertyToID("_WO_AirTableHorizon");
+        private static readonly int AirTableParamsId = Shader.PropertyToID("_WO_AirTableParams");
+        private static readonly int CloudDataId = Shader.PropertyToID("_WO_VolCloudData");
+        private static readonly int GameSkyId = Shader.PropertyToID("_WO_VolGameSky");
+        private static readonly int GroundId = Shader.PropertyToID("_WO_VolGround");
+        private static readonly int ShaftDustId = Shader.PropertyToID("_WO_ShaftDust");
+        private static readonly int ShaftGapId = Shader.PropertyToID("_WO_ShaftGap");
+        private static readonly int ShaftShadeId = Shader.PropertyToID("_WO_ShaftShade");
+        private static readonly int ShaftBeamId = Shader.PropertyToID("_WO_ShaftBeam");
+        private static readonly int ShaftHistoryId = Shader.PropertyToID("_WO_ShaftHistory");
+        private static readonly int ShaftPatchAId = Shader.PropertyToID("_WO_ShaftPatchSizeA");
+        private static readonly int ShaftPatchBId = Shader.PropertyToID("_WO_ShaftPatchSizeB");
+        private static readonly int ShaftPatchStepId = Shader.PropertyToID("_WO_ShaftPatchStep");
 
         private readonly ComputeShader _cs;
         private readonly int _kernel;
@@ -58,16 +74,28 @@ namespace WeatherOverhaul
         private readonly int _blurH;
         private readonly int _blurV;
         private readonly Texture _noise;
+        private readonly Texture _blueNoise;
+        private readonly AirLamps _lamps;
+        private readonly float[] _patchSize = new float[8];
         private readonly FramePipeline _pipeline;
         private readonly SunShadowCapture _shadows;
         private readonly CommandBuffer _cb = new CommandBuffer { name = "WeatherOverhaul volumetric light" };
 
         private VolumeQuality _q;
         private VolumeInputs _in;
+        // The tuning used until the module hands its own.
+        private static readonly ShaftTuning Defaults = new ShaftTuning();
         private int _w, _h, _slices;
         private int _shaftW, _shaftH;
         private RenderTexture _shafts, _shaftsTemp;
         private bool _shown;
+        // The shafts' fade-in since they were last off, the eased shade round the eye, and the
+        // place and time of the last march (for the shaft history).
+        private float _shaftFade;
+        private float _shade;
+        private bool _hadShafts;
+        private Vector3 _shaftEye;
+        private float _shaftAt;
 
         public RenderTexture Lighting { get; private set; }
 
@@ -83,7 +111,12 @@ namespace WeatherOverhaul
         public float Range { get; private set; }
         public int Slices => _slices;
 
-        public VolumetricBuffer(ComputeShader cs, Texture noise, FramePipeline pipeline, SunShadowCapture shadows)
+        // The lamps lit in the volume this frame, those with a shadow map, and the maps drawn now.
+        public int Lamps => _lamps.Count;
+        public int LampShadows => _lamps.Shadowed;
+        public int LampMapsDrawnNow() => _lamps.MapsDrawnNow();
+
+        public VolumetricBuffer(ComputeShader cs, Texture noise, Texture blueNoise, FramePipeline pipeline, SunShadowCapture shadows, Shader lampDepth)
         {
             _cs = cs;
             _kernel = cs.FindKernel("Lighting");
@@ -91,8 +124,11 @@ namespace WeatherOverhaul
             _blurH = cs.FindKernel("ShaftsBlurH");
             _blurV = cs.FindKernel("ShaftsBlurV");
             _noise = noise;
+            _blueNoise = blueNoise;
             _pipeline = pipeline;
             _shadows = shadows;
+            // The lamps of the volume; also the table the rain glow reads (AirLamps.Current).
+            _lamps = new AirLamps(cs, lampDepth);
             Camera.onPreCull += OnPreCull;
         }
 
@@ -113,6 +149,8 @@ namespace WeatherOverhaul
             else
             {
                 _pipeline.Remove(_cb);
+                _lamps.Clear();
+                _hadShafts = false;
                 // Hiding frees the GPU textures; they are reallocated on the next pre-cull after
                 // the buffer is shown again.
                 ReleaseTargets();
@@ -127,6 +165,7 @@ namespace WeatherOverhaul
             Show(false);
             Camera.onPreCull -= OnPreCull;
             _cb.Release();
+            _lamps.Destroy();
             ReleaseTargets();
         }
 
@@ -185,8 +224,13 @@ namespace WeatherOverhaul
             // falloff height; the mist cap is likewise held to zero or above.
             _cb.SetComputeVectorParam(_cs, SeaId, new Vector4(_in.Sea.Density, Mathf.Max(_in.Sea.Height, 1f), 0f, 0f));
             _cb.SetComputeVectorParam(_cs, NearId, new Vector4(_in.Near, Mathf.Max(_in.NearReach, 1f), Mathf.Max(_in.MistCap, 0f), WeatherDiagnostics.AirMistLog ? 1f : 0f));
-            _cb.SetComputeVectorParam(_cs, GlowId, new Vector4(1.5f, 0f, 0f, 0f));
-            _cb.SetComputeVectorParam(_cs, NoiseParamsId, new Vector4(1f / 180f, 0.3f, _in.Wind.x, _in.Wind.y));
+            // The glow towards the light and to its side and back, and the lamps' share.
+            var t = _in.Tuning ?? Defaults;
+            _cb.SetComputeVectorParam(_cs, GlowId, new Vector4(t.Glow, t.Side, t.Back, Mathf.Max(0f, _in.LampGlow) * VolumeLight.LampGain));
+            _cb.SetComputeVectorParam(_cs, NoiseParamsId, new Vector4(VolumeLight.NoiseScale, VolumeLight.NoiseStrength, _in.Wind.x, _in.Wind.y));
+            // The game's sky fog and its band, the ground under the eye, night and roof.
+            _cb.SetComputeVectorParam(_cs, GameSkyId, new Vector4(_in.GameSky, _in.GameSkyMin, _in.GameSkyMax, _in.GameSkyBehind));
+            _cb.SetComputeVectorParam(_cs, GroundId, new Vector4(_in.Ground, _in.Night ? 1f : 0f, _in.Roofed ? 1f : 0f, 0f));
             _cb.SetComputeVectorParam(_cs, FogId, new Vector4(_in.FogLinear.r, _in.FogLinear.g, _in.FogLinear.b, Mathf.Clamp01(_in.GameLight)));
             _cb.SetComputeVectorParam(_cs, SunFogId, _in.SunFogLinear);
             // The fog sky is used only when both textures exist and the flag component is above
@@ -196,6 +240,13 @@ namespace WeatherOverhaul
             _cb.SetComputeTextureParam(_cs, _kernel, FogSkyId, fogSky ? _in.FogSky : (Texture)Texture2D.blackTexture);
             _cb.SetComputeTextureParam(_cs, _kernel, FogSkyRingId, fogSky ? _in.FogSkyRing : (Texture)Texture2D.blackTexture);
             _cb.SetComputeVectorParam(_cs, FogSkyParamsId, fogSky ? _in.FogSkyParams : Vector4.zero);
+            _cb.SetComputeTextureParam(_cs, _kernel, FogSkyLitId, fogSky && _in.FogSkyLit != null ? _in.FogSkyLit : (Texture)Texture2D.blackTexture);
+            // The air table likewise: black and zeroed parameters while the sky draws none.
+            bool airTable = _in.AirTable != null && _in.AirHorizon != null;
+            _cb.SetComputeTextureParam(_cs, _kernel, AirTableId, airTable ? _in.AirTable : (Texture)Texture2D.blackTexture);
+            _cb.SetComputeTextureParam(_cs, _kernel, AirHorizonId, airTable ? _in.AirHorizon : (Texture)Texture2D.blackTexture);
+            _cb.SetComputeVectorParam(_cs, AirTableParamsId, airTable ? _in.AirTableParams : Vector4.zero);
+            _cb.SetComputeTextureParam(_cs, _kernel, CloudDataId, _in.CloudData != null ? _in.CloudData : (Texture)Texture2D.blackTexture);
             // With shafts on, the fourth component is zero so the shaft pass alone carries the sun
             // share and it is not added twice; with shafts off the share goes into the volume.
             _cb.SetComputeVectorParam(_cs, LightId, new Vector4(_in.Glow.x, _in.Glow.y, _in.Glow.z, _in.Shafts ? 0f : _in.Share));
@@ -207,6 +258,9 @@ namespace WeatherOverhaul
             _cb.SetComputeVectorParam(_cs, CookieParamsId, new Vector4(1f / Mathf.Max(_in.CookieSize, 1f), 0.5f, 0f, 0f));
             _cb.SetComputeBufferParam(_cs, _kernel, ShadowId, _shadows.Constants);
             _cb.SetComputeTextureParam(_cs, _kernel, NoiseId, _noise);
+            _cb.SetComputeTextureParam(_cs, _kernel, BlueNoiseId, _blueNoise != null ? _blueNoise : _noise);
+            // The lamps near the eye, with their shadow maps, lit in the volume.
+            _lamps.Bind(_cb, _kernel, cam, _q.Lamps, _q.LampShadows, _in.LampGlow);
             // With no cookie a white texture is bound, so sampling it leaves light unchanged; the
             // fourth component of the fade vector reports whether a real cookie is present.
             _cb.SetComputeTextureParam(_cs, _kernel, CookieId, _in.Cookie != null ? _in.Cookie : (Texture)Texture2D.whiteTexture);
@@ -216,7 +270,12 @@ namespace WeatherOverhaul
             // group, so the kernel covers all slices itself.
             _cb.DispatchCompute(_cs, _kernel, (_w + 7) / 8, (_h + 7) / 8, 1);
             if (_in.Shafts)
-                MarchShafts(cam, fogSky);
+                MarchShafts(cam, fogSky, t);
+            else
+            {
+                _shaftFade = 0f;
+                _hadShafts = false;
+            }
             // Published globally and only after the dispatches are recorded; Prepared listeners
             // see the encode, decode and range values of this frame.
             Shader.SetGlobalTexture(LightingId, Lighting);
@@ -227,23 +286,51 @@ namespace WeatherOverhaul
         /// Marches the sun shafts into a half-resolution texture, then smooths them with
         /// two separable blur passes.
         /// </summary>
-        private void MarchShafts(Camera cam, bool fogSky)
+        private void MarchShafts(Camera cam, bool fogSky, ShaftTuning t)
         {
             // Half resolution rounded up, so an odd width such as 1921 gives 961 and the edge
             // column is still covered.
+            bool resized = _shafts == null || (cam.pixelWidth + 1) / 2 != _shaftW || (cam.pixelHeight + 1) / 2 != _shaftH;
             AllocateShafts((cam.pixelWidth + 1) / 2, (cam.pixelHeight + 1) / 2);
+            float now = Time.unscaledTime;
+            float dt = _hadShafts ? now - _shaftAt : 0f;
+            Vector3 eye = cam.transform.position;
+            float moved = _hadShafts ? Vector3.Distance(eye, _shaftEye) : float.NaN;
+            // The shafts come in over FadeSeconds after they were off; the shade round the eye eases
+            // over ShadeSeconds; the last frames' shafts are kept by Smoothing unless the eye jumped.
+            _shaftFade = Mathf.Lerp(_shaftFade, 1f, VolumeLight.SeenEase(dt, t.FadeSeconds, false));
+            _shade = VolumeLight.SeenEase(dt, t.ShadeSeconds, !_hadShafts);
+            float keep = VolumeLight.ShaftHistoryUsable(_hadShafts, moved, resized) ? VolumeLight.ShaftHistoryKeep(dt, t.Smoothing) : 0f;
+            _cb.SetComputeVectorParam(_cs, ShaftHistoryId, new Vector4(keep, VolumeLight.ShaftHeld(moved, dt), _shade, _shaftFade));
+            _hadShafts = true;
+            _shaftEye = eye;
+            _shaftAt = now;
+            // The dust the shafts light, and where it collapses into ripples of mist.
+            _cb.SetComputeVectorParam(_cs, ShaftDustId, new Vector4(_in.Dust, VolumeLight.DustLimit(_in.Dust, t), t.DustHeight, t.DustRange));
+            // The gaps of light on the ground: their share, how closed round, and how high.
+            _cb.SetComputeVectorParam(_cs, ShaftGapId, new Vector4(_in.GapShare, _in.GapLowLight,
+                _in.GapShade > 0f ? _in.GapShade : VolumeLight.GapShadeDefault, t.GapAboveGround));
+            _cb.SetComputeVectorParam(_cs, ShaftShadeId, new Vector4(t.ShadeRadius, t.ShadeFrom, t.ShadeFull, t.WindowGain));
+            _cb.SetComputeVectorParam(_cs, ShaftBeamId, new Vector4(VolumeLight.BeamGain(_in.ShaftStrength, _in.Night, t),
+                VolumeLight.GapCells, VolumeLight.GapCell, VolumeLight.GapPlaneStep));
+            float patchStep = VolumeLight.SizeCurve(t.PatchSize, _patchSize);
+            _cb.SetComputeVectorParam(_cs, ShaftPatchAId, new Vector4(_patchSize[0], _patchSize[1], _patchSize[2], _patchSize[3]));
+            _cb.SetComputeVectorParam(_cs, ShaftPatchBId, new Vector4(_patchSize[4], _patchSize[5], _patchSize[6], _patchSize[7]));
+            _cb.SetComputeFloatParam(_cs, ShaftPatchStepId, patchStep);
             _cb.SetComputeVectorParam(_cs, ShaftSizeId, new Vector4(_shaftW, _shaftH, 1f / _shaftW, 1f / _shaftH));
             _cb.SetComputeVectorParam(_cs, ShaftParamsId,
                 new Vector4(ShaftSteps, Range, _in.PhaseG, cam.transform.position.y - _in.Water));
             _cb.SetComputeFloatParam(_cs, ShaftDebugId, WeatherDiagnostics.AirShaftsLitView ? 1f : 0f);
             // Glare limit for the direct sun.
             _cb.SetComputeFloatParam(_cs, ShaftGlareId, CloudLook.GlareLimit(1f));
-            _cb.SetComputeFloatParam(_cs, ShaftStrengthId, Mathf.Max(0f, _in.ShaftStrength));
+            _cb.SetComputeFloatParam(_cs, ShaftStrengthId, Mathf.Max(0f, _in.ShaftStrength) * _shaftFade);
             _cb.SetComputeVectorParam(_cs, ShaftSunId, new Vector4(_in.SunLinear.r, _in.SunLinear.g, _in.SunLinear.b, _in.Share));
             _cb.SetComputeTextureParam(_cs, _shaftsKernel, FogSkyId, fogSky ? _in.FogSky : (Texture)Texture2D.blackTexture);
             _cb.SetComputeTextureParam(_cs, _shaftsKernel, FogSkyRingId, fogSky ? _in.FogSkyRing : (Texture)Texture2D.blackTexture);
             _cb.SetComputeBufferParam(_cs, _shaftsKernel, ShadowId, _shadows.Constants);
             _cb.SetComputeTextureParam(_cs, _shaftsKernel, NoiseId, _noise);
+            _cb.SetComputeTextureParam(_cs, _shaftsKernel, BlueNoiseId, _blueNoise != null ? _blueNoise : _noise);
+            _cb.SetComputeTextureParam(_cs, _shaftsKernel, CloudDataId, _in.CloudData != null ? _in.CloudData : (Texture)Texture2D.blackTexture);
             _cb.SetComputeTextureParam(_cs, _shaftsKernel, CookieId, _in.Cookie != null ? _in.Cookie : (Texture)Texture2D.whiteTexture);
             _cb.SetComputeTextureParam(_cs, _shaftsKernel, ShaftsOutId, _shafts);
             // One group count serves all three passes, since they all run over the same

@@ -52,6 +52,10 @@ public struct WeatherState
     public float TargetFog;
     public float TargetLightning;
     public float TargetSnowBuildup;
+    public float TargetGameClouds;
+    public string FromEnvironment;
+    public float FromRain;
+    public float FromSnowFall;
     public WeatherTune Tune;
 
     /// <summary>
@@ -92,6 +96,15 @@ internal static class WeatherBlend
     public static float Blend(float from, float to, float t)
     {
         return from + (to - from) * Math.Min(1f, Math.Max(0f, t));
+    }
+
+    /// <summary>
+    /// Each side falls at its amount times its particle density against the game's own Rain or Snow,
+    /// and the two blend by t, so a heavy weather turning to a light one thins out as it turns.
+    /// </summary>
+    public static float Fall(float fromAmount, float fromDensity, float toAmount, float toDensity, float t)
+    {
+        return Blend(Math.Min(1f, Math.Max(0f, fromAmount)) * fromDensity, Math.Min(1f, Math.Max(0f, toAmount)) * toDensity, t);
     }
 }
 
@@ -167,7 +180,7 @@ public struct WeatherTune
             && _tintR == o._tintR && _tintG == o._tintG && _tintB == o._tintB;
     }
 
-    public static WeatherTune Of(float cloudCover, float cloudBrightness, float skyBrightness, float visibility,
+    public static WeatherTune Of(float cloudCover, float cloudBrightness = 1f, float skyBrightness = 1f, float visibility = 1f,
         float light = 1f, float tintR = 1f, float tintG = 1f, float tintB = 1f)
     {
         return new WeatherTune

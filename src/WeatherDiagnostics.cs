@@ -107,6 +107,34 @@ public static class WeatherDiagnostics
     public static float AirLodHide;
     public static float VanillaCloudsHideMs;
     public static Color SkyVanillaFog;
+    public static float AirAfterRain;
+    public static int AirLamps;
+    public static int AirLampShadows;
+    public static Func<int> AirLampMapsDrawn;
+    public static int AirLampCached;
+    public static int AirLampKeptSlots;
+    public static int AirLampCacheRenders;
+    public static int AirLampCacheCasters;
+    public static float AirLampCacheLastMs;
+    public static float AirLampCacheMaxMs;
+    public static float CloudSunView;
+    public static float CloudSunShade;
+    public static Vector4 CloudLayerShade;
+    public static Vector4 CloudColumnDepths;
+    public static float DayAirShare;
+    public static float Stratosphere;
+    public static float StratosphereDrawn;
+    public static float NewColours;
+    public static float WorldWetness;
+    public static int RoofDripsLive;
+    public static int FireSteamLive;
+    public static int FlamesWatched;
+    public static int RainLightsLive;
+    public static int RainLightsMapped;
+    public static int RainLightsHidden;
+    public static int RainParticles;
+    public static int NativeRainHidden;
+    public static float RainDensity;
     /// <summary>
     /// The game-fog and menu-fog fields hold colours as read off the game before any change.
     /// </summary>
@@ -169,7 +197,7 @@ public static class WeatherDiagnostics
     public static bool CloudHistoryOff;
     public static float? CloudYoungSamples;
     public static bool CloudHistoryBilinear;
-    public static bool CloudNoiseSteppedPixel;
+    public static bool? CloudNoiseSteppedPixel;
     public static bool CloudClipOff;
     public static bool CloudHistoryLinear;
     public static bool CloudMotionView;
@@ -217,6 +245,51 @@ public static class WeatherDiagnostics
     public static (int, float, float, float, float, int)? LightningStrike;
     public static Vector4? LightningGlow;
     public static float? LightningImpactPeak;
+    public static float? AirAfterRainOverride;
+    public static bool AirMaskView;
+    public static bool AirWaterPassOff;
+    public static bool CloudAirOverhead;
+    public static float? SkyBaseBand;
+    public static float? AltostratusOverride;
+    public static float? TowersOverride;
+    public static float? StratosphereOverride;
+    public static float? SkyNewColours;
+    public static double[] CloudWindSet;
+    public static bool FrontRestart;
+    public static bool FrontLightOff;
+    public static bool CloudStateLog;
+    public static float? CloudDensityOverride;
+    public static float? CloudLightStepsTemp;
+    public static bool? LightStepsSquare;
+    public static bool FarLightOff;
+    public static bool CloudShapeBSpline;
+    public static bool CloudMapBSpline;
+    public static bool CloudLightNear;
+    public static bool? FarCloudsStraight;
+    public static bool FogSkyAsSky;
+    public static bool CloudStandShader;
+    public static bool LayerLowPathOff;
+    public static float? LayerLowReach;
+    public static bool? CloudClipByTurn;
+    public static float? CloudClipFullPixels;
+    public static bool? CloudClipStill;
+    public static bool CloudShadowFreeze;
+    public static bool CloudShadowWhole;
+    public static bool CloudShadowViaCookie;
+    public static bool CloudShadowWaterOff;
+    public static bool CloudSunViewOff;
+    public static bool SkyShadeOff;
+    public static bool FogSkyLitOff;
+    public static bool FogSkyNoClouds;
+    public static int FogSkyRepeat;
+    public static int FogSkyAirTableRepeat;
+    public static bool GameSunShaftsDrawnAir;
+    public static bool GameSunShaftsSunInGap;
+    /// <summary>
+    /// 0 draws as usual; 1 shows the shafts' source before the blur, 2 after it.
+    /// </summary>
+    public static int GameSunShaftsView;
+    public static bool SnowCapShapeOff;
     public static ModuleStatus[] Modules = new ModuleStatus[0];
     public static Vector4[] Puddles = new Vector4[0];
     public static Color SkyTint = Color.white;
@@ -239,6 +312,8 @@ public static class WeatherDiagnostics
     /// </summary>
     public static int TestPassRepeats = 1;
     public static int CloudTraceRepeats = 1;
+    public static int CloudReprojectRepeats = 1;
+    public static int CloudUpsampleRepeats = 1;
     /// <summary>
     /// Three bolt layers until set otherwise.
     /// </summary>

@@ -69,6 +69,7 @@ namespace WeatherOverhaul
         Snow = 64,
         ReflectionProbes = 128,
         Precipitation = 256,
+        WetLook = 512,
     }
 
     internal interface IWeatherModule

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using BrateRix.Shared;
 using Unity.Mathematics;
 using Random = Unity.Mathematics.Random;
 

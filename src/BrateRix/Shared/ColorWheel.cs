@@ -131,6 +131,20 @@ internal sealed partial class ColorWheel
         _knob.anchoredPosition = Vector2.zero;
     }
 
+    // Writes the wheel's colour, keeping the entry's own alpha, through the window's writer. The
+    // text is taken as shown first, so the Sync the write sets off keeps the wheel's hue and
+    // saturation rather than reading them back from RGB.
+    void Write()
+    {
+        var c = Color.HSVToRGB(_h, _s, _v);
+        c.a = ((Color)_item.Entry.BoxedValue).a;
+        var text = TomlTypeConverter.ConvertToString(c, typeof(Color));
+        var was = _shown;
+        _shown = text;
+        if (!_w.Host.Writer.Set(_item.Entry, text)) _shown = was;
+        Sync();
+    }
+
     void Gesture(GameObject go, System.Action<PointerEventData> at)
     {
         var g = go.AddComponent<Drag>();

@@ -6,7 +6,6 @@ using BepInEx.Configuration;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using weather_overhaul;
 
 namespace BrateRix.Shared;
 
@@ -145,7 +144,7 @@ internal sealed class PagePanel
 
         RectTransform area = _w.ListArea;
         RectTransform left = Theme.Place(Theme.Rect(area, "Items"), 0, 0, 0, 1, 0, 0, -ItemsWidth, 0);
-        Theme.Place(Theme.Image(area, "Divide", Theme.Line, raycast: false).rectTransform, 0, 0, 0, 1, ItemsWidth + 6, 0, -(ItemsWidth + 7), 0);
+        Theme.Place(Theme.Image(area, "Divide", Theme.Line).rectTransform, 0, 0, 0, 1, ItemsWidth + 6, 0, -(ItemsWidth + 7), 0);
         _card = Theme.Place(Theme.Rect(area, "Card"), 0, 0, 1, 1, ItemsWidth + 16, 0, 0, 0);
 
         _list = Theme.Scroll(left, out _);

@@ -276,7 +276,7 @@ internal sealed class PresetDialogs
     }
 
     private static bool Applies(PresetChange c) =>
-        c.Kind == ChangeKind.Value || c.Kind == ChangeKind.Reset || c.Kind == ChangeKind.Bind;
+        c.Kind == ChangeKind.Set || c.Kind == ChangeKind.Reset || c.Kind == ChangeKind.Unbound;
 
     private static bool IsMachine(ModModel m, PresetChange c)
     {
@@ -334,7 +334,7 @@ internal sealed class PresetDialogs
         {
             ChangeKind.Unknown => name + " · " + SettingsText.Unknown,
             ChangeKind.Invalid => name + " " + Short(c.To) + " · " + SettingsText.Invalid,
-            ChangeKind.Bind => name + " → " + ir(c.To),
+            ChangeKind.Unbound => name + " → " + ir(c.To),
             _ => name + " " + ir(c.From) + " → " + ir(c.To),
         };
         // Values are shown in the item's display form when the item is known.

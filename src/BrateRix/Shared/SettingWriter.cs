@@ -115,8 +115,8 @@ internal sealed class SettingWriter
             {
                 ConfigEntryBase e = c.Kind switch
                 {
-                    ChangeKind.Set or ChangeKind.Unbound => Entry(m.Config, c.Section, c.Key),
-                    ChangeKind.Bind                      => m.Bind(c.Section, c.Key, true) ? Entry(m.Config, c.Section, c.Key) : null,
+                    ChangeKind.Set or ChangeKind.Reset   => Entry(m.Config, c.Section, c.Key),
+                    ChangeKind.Unbound                   => m.Bind(c.Section, c.Key, true) ? Entry(m.Config, c.Section, c.Key) : null,
                     _                                    => null
                 };
                 // A text that Valid rejects is passed over and the rest of the plan still applies.

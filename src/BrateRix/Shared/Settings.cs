@@ -8,6 +8,20 @@ using UnityEngine;
 
 namespace BrateRix.Shared
 {
+    /// <summary>How a setting is edited: the control its row gets.</summary>
+    enum SettingKind
+    {
+        Text,
+        Toggle,
+        Slider,
+        IntSlider,
+        Number,
+        Choice,
+        Curve,
+        Color,
+        Shortcut,
+    }
+
     /// <summary>
     /// One setting, with what the settings window needs about it: where it
     /// lives, what it does in one line, how it is edited. Everything comes from
@@ -587,9 +601,9 @@ namespace BrateRix.Shared
             else if (name.StartsWith("AcceptableValueRange", StringComparison.Ordinal)
                 && (t == typeof(float) || t == typeof(int) || t == typeof(double)))
             {
-                // Whole-number ranges get a slider. Float and double ranges get a number field
-                // with the same Min and Max.
-                item.Kind = t == typeof(int) ? SettingKind.Slider : SettingKind.Number;
+                // Every range gets a slider over Min to Max: whole numbers one that steps by one,
+                // float and double ranges one that steps by ValueStep.
+                item.Kind = t == typeof(int) ? SettingKind.IntSlider : SettingKind.Slider;
                 item.Min = Convert.ToSingle(acceptable.GetType().GetProperty("MinValue")?.GetValue(acceptable));
                 item.Max = Convert.ToSingle(acceptable.GetType().GetProperty("MaxValue")?.GetValue(acceptable));
             }
