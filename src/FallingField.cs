@@ -257,11 +257,11 @@ internal sealed class FallingField : IDisposable {
             int count = data.count;
             int first = 0, last = count;
             if (Pass.Part >= 0) {
-                // An odd count gives the extra particle to the first half. With count = 7, half =
+                // An odd count gives the extra particle to the first half. With count = 7, split =
                 // 4: part 0 covers 0..3 and part 1 covers 4..6.
-                int half = (count + 1) / 2;
-                first = Pass.Part == 0 ? 0 : half;
-                last = Pass.Part == 0 ? half : count;
+                int split = (count + 1) / 2;
+                first = Pass.Part == 0 ? 0 : split;
+                last = Pass.Part == 0 ? split : count;
             }
             Vector3 center = Pass.FieldCenter, half = Pass.Half;
             for (int i = first; i < last; i++) {
@@ -336,7 +336,8 @@ internal sealed class FallingField : IDisposable {
             float low = c.y - half.y, high = c.y + half.y;
             // Look uses only x and z, so the new point's y of zero does not matter. Each look may
             // also queue an ask.
-            bool recorded = Look(p, out float under) && Look(at, out float surface)
+            float surface = float.NegativeInfinity;
+            bool recorded = Look(p, out float under) && Look(at, out surface)
                 && !float.IsNegativeInfinity(under) && !float.IsNegativeInfinity(surface);
             if (recorded) {
                 // The span never starts below the box's bottom.

@@ -1,4 +1,5 @@
 using UnityEngine;
+using BrateRix.Shared;
 
 namespace WeatherOverhaul
 {

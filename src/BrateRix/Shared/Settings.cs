@@ -601,9 +601,9 @@ namespace BrateRix.Shared
             else if (name.StartsWith("AcceptableValueRange", StringComparison.Ordinal)
                 && (t == typeof(float) || t == typeof(int) || t == typeof(double)))
             {
-                // Every range gets a slider over Min to Max: whole numbers one that steps by one,
-                // float and double ranges one that steps by ValueStep.
-                item.Kind = t == typeof(int) ? SettingKind.IntSlider : SettingKind.Slider;
+                // Whole-number ranges get a slider. Float and double ranges get a number field
+                // with the same Min and Max.
+                item.Kind = t == typeof(int) ? SettingKind.IntSlider : SettingKind.Number;
                 item.Min = Convert.ToSingle(acceptable.GetType().GetProperty("MinValue")?.GetValue(acceptable));
                 item.Max = Convert.ToSingle(acceptable.GetType().GetProperty("MaxValue")?.GetValue(acceptable));
             }
