@@ -38,8 +38,8 @@ internal sealed class WetnessModel
             float dry = dryMinutes > 0f ? dt / (dryMinutes * 60f) : 1f;
             value = Math.Max(rain, value - dry);
         }
-        // Below this the world counts as dry.
-        Value = value <= 0.002f ? 0f : value;
+        // Drying below this the world counts as dry (a rain just begun still fills from zero).
+        Value = rain <= 0f && value <= 0.002f ? 0f : value;
 
         float target = Math.Min(rain, Value);
         float tau = target > Film ? FilmRiseSeconds : FilmFallSeconds;

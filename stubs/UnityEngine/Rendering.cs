@@ -56,7 +56,8 @@ namespace UnityEngine
         private static readonly List<string> IdNames = new();
         private static readonly PropertySheet Globals = new();
         private static readonly HashSet<string> GlobalKeywords = new();
-        internal Shader(string shaderName)
+        // Public so the host can make the game's own shaders (e.g. the terrain's) by name.
+        public Shader(string shaderName)
         {
             name = shaderName;
         }
@@ -308,22 +309,23 @@ namespace UnityEngine
             data = new byte[count * stride];
         }
 
-        public void SetData(Array data)
-        {
-            var bytes = Buffer.ByteLength(data);
-            Buffer.BlockCopy(data, 0, this.data, 0, Math.Min(bytes, this.data.Length));
-        }
+        public void SetData(Array data) => SetData(data, 0, 0, data.Length);
 
         public void SetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count)
         {
             var size = Marshal.SizeOf(data.GetType().GetElementType());
-            Buffer.BlockCopy(data, managedBufferStartIndex * size, this.data, computeBufferStartIndex * stride, count * size);
+            var bytes = Math.Min(count * size, this.data.Length - computeBufferStartIndex * stride);
+            var pin = GCHandle.Alloc(data, GCHandleType.Pinned);
+            try { Marshal.Copy(pin.AddrOfPinnedObject() + managedBufferStartIndex * size, this.data, computeBufferStartIndex * stride, bytes); }
+            finally { pin.Free(); }
         }
 
         public void GetData(Array data)
         {
-            var bytes = Buffer.ByteLength(data);
-            Buffer.BlockCopy(this.data, 0, data, 0, Math.Min(bytes, this.data.Length));
+            var bytes = Math.Min(data.Length * Marshal.SizeOf(data.GetType().GetElementType()), this.data.Length);
+            var pin = GCHandle.Alloc(data, GCHandleType.Pinned);
+            try { Marshal.Copy(this.data, 0, pin.AddrOfPinnedObject(), bytes); }
+            finally { pin.Free(); }
         }
 
         public void Release() => data = null;
