@@ -67,7 +67,11 @@ public sealed class StandInHost
         World.SetActive(false);
         World.AddComponent<ZNet>();
         World.AddComponent<ZNetScene>();
-        World.AddComponent<ZoneSystem>();
+        World.AddComponent<ZoneSystem>().m_locations.Add(new ZoneSystem.ZoneLocation
+        {
+            m_prefabName = "BigRockClearing",
+            m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(Clearing(World.transform)),
+        });
         World.AddComponent<AudioMan>();
         var sun = new GameObject("Sun", typeof(Light)).GetComponent<Light>();
         sun.type = LightType.Directional;
@@ -145,6 +149,23 @@ public sealed class StandInHost
         yield return new EnvSetup { m_name = "ThunderStorm", m_isWet = true, m_rainCloudAlpha = 1f, m_fogDensityDay = 0.04f, m_windMin = 0.6f, m_windMax = 1f, m_psystems = new[] { Particles(parent, "Rain") }, m_envObject = thunder };
         yield return new EnvSetup { m_name = "Snow", m_isFreezing = true, m_isCold = true, m_rainCloudAlpha = 0.6f, m_snowBuildup = 1f, m_windMax = 0.6f, m_psystems = new[] { Particles(parent, "Snow") } };
         yield return new EnvSetup { m_name = "Mistlands", m_fogDensityDay = 0.06f, m_fogDensityMorning = 0.08f };
+    }
+
+    // The location whose fireflies the plug-in copies: a prefab holding its swarm's particles.
+    private static GameObject Clearing(Transform parent)
+    {
+        var prefab = new GameObject("BigRockClearing");
+        prefab.transform.SetParent(parent);
+        Transform at = prefab.transform;
+        foreach (var name in new[] { "Fireflies", "FireFlies" })
+        {
+            var child = new GameObject(name).transform;
+            child.SetParent(at);
+            at = child;
+        }
+        new GameObject("Particle System", typeof(ParticleSystem)).transform.SetParent(at);
+        prefab.SetActive(false);
+        return prefab;
     }
 
     private static GameObject Particles(Transform parent, string name)
