@@ -26,6 +26,7 @@ namespace UnityEngine
             QualitySettings.Reset();
             GraphicsSettings.Reset();
             RenderTexture.ResetStatics();
+            Graphics.Device = null;
         }
     }
 
@@ -110,6 +111,8 @@ namespace UnityEngine
         public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
         public static Color GetGlobalColor(int nameID) => (Color)Globals.Get<Vector4>(nameID);
         public static Color GetGlobalColor(string name) => GetGlobalColor(PropertyToID(name));
+        public static int GetGlobalInt(string name) => (int)GetGlobalFloat(name);
+        public static Vector4[] GetGlobalVectorArray(string name) => Globals.Get<Vector4[]>(PropertyToID(name));
 
         internal static void ResetGlobals()
         {
@@ -244,6 +247,8 @@ namespace UnityEngine
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => (Color)Properties.Get<Vector4>(nameID);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+        public Vector4 GetVector(int nameID) => Properties.Get<Vector4>(nameID);
+        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => Properties.Get<Texture>(nameID);
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
     }
@@ -343,9 +348,24 @@ namespace UnityEngine
         {
         }
 
+        // Draws nothing; the globals the buffer sets take effect, as they do on the engine.
         public static void ExecuteCommandBuffer(CommandBuffer buffer)
         {
+            foreach (var c in buffer.Commands)
+                switch (c.Op)
+                {
+                    case "SetGlobalFloat": Shader.SetGlobalFloat((int)c.Args[0], (float)c.Args[1]); break;
+                    case "SetGlobalInt": Shader.SetGlobalInt((int)c.Args[0], (int)c.Args[1]); break;
+                    case "SetGlobalVector": Shader.SetGlobalVector((int)c.Args[0], (Vector4)c.Args[1]); break;
+                    case "SetGlobalColor": Shader.SetGlobalColor((int)c.Args[0], (Color)c.Args[1]); break;
+                    case "SetGlobalMatrix": Shader.SetGlobalMatrix((int)c.Args[0], (Matrix4x4)c.Args[1]); break;
+                }
+            Device?.Invoke(buffer);
         }
+
+        // A host may stand in for the graphics card: it is handed each executed buffer and may draw into its
+        // render textures' Drawn pixels. Without one nothing is drawn.
+        public static Action<CommandBuffer> Device;
 
         public static void RenderPrimitives(in RenderParams rparams, MeshTopology topology, int vertexCount, int instanceCount = 1)
         {
@@ -658,23 +678,26 @@ namespace UnityEngine.Rendering
         public void DisableScissorRect() => Record("DisableScissorRect");
     }
 
-    // A read-back that is complete as soon as it is asked for, holding zeroed data of the asked size.
+    // A read-back that is complete as soon as it is asked for, holding data of the asked size: what a host's
+    // stand-in graphics card drew into the texture (RGBAFloat), else zeroes.
     public struct AsyncGPUReadbackRequest
     {
         private readonly byte[][] layers;
 
-        internal AsyncGPUReadbackRequest(int bytesPerLayer, int layerCount)
+        internal AsyncGPUReadbackRequest(int bytesPerLayer, int layerCount, float[] drawn = null)
         {
             layers = new byte[layerCount][];
             for (var i = 0; i < layerCount; i++)
                 layers[i] = new byte[bytesPerLayer];
+            if (drawn != null)
+                Buffer.BlockCopy(drawn, 0, layers[0], 0, Math.Min(bytesPerLayer, drawn.Length * 4));
         }
 
         public bool done => true;
         public bool hasError => layers == null;
 
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct =>
-            new NativeArray<T>(new T[layers[layer].Length / Marshal.SizeOf<T>()], Allocator.Temp);
+            new NativeArray<T>(MemoryMarshal.Cast<byte, T>(layers[layer]).ToArray(), Allocator.Temp);
     }
 
     // The callback runs at once, inside Request: the engine would run it a frame or so later.
@@ -685,9 +708,29 @@ namespace UnityEngine.Rendering
             var w = Math.Max(1, src.width >> mipIndex);
             var h = Math.Max(1, src.height >> mipIndex);
             var layers = src is RenderTexture rt && rt.volumeDepth > 1 ? rt.volumeDepth : 1;
-            var request = new AsyncGPUReadbackRequest(w * h * Texture.BytesPerPixel(dstFormat), layers);
+            var drawn = src is RenderTexture target && dstFormat == TextureFormat.RGBAFloat ? Mip(target, mipIndex, w, h) : null;
+            var request = new AsyncGPUReadbackRequest(w * h * Texture.BytesPerPixel(dstFormat), layers, drawn);
             callback?.Invoke(request);
             return request;
+        }
+
+        // A mip of what was drawn: each texel the mean of the texels it covers, as GenerateMips makes it.
+        private static float[] Mip(RenderTexture t, int mip, int w, int h)
+        {
+            if (mip == 0 || t.Drawn == null || t.Drawn.Length < t.width * t.height * 4) return t.Drawn;
+            int fx = Math.Max(1, t.width / w), fy = Math.Max(1, t.height / h);
+            var m = new float[w * h * 4];
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                    for (int c = 0; c < 4; c++)
+                    {
+                        float sum = 0f;
+                        for (int j = 0; j < fy; j++)
+                            for (int i = 0; i < fx; i++)
+                                sum += t.Drawn[((y * fy + j) * t.width + x * fx + i) * 4 + c];
+                        m[(y * w + x) * 4 + c] = sum / (fx * fy);
+                    }
+            return m;
         }
     }
 }
