@@ -8,14 +8,15 @@ var host = StandInHost.Load(args.Length > 0 ? args[0] : StandInHost.TempRoot());
 host.ShowTitle();
 host.Frames(60);
 host.EnterWorld();
+host.Stand(0f, 0f);
+host.Frames(30);
 host.WorldTime(300);
 foreach (var weather in new[] { "Clear", "Rain", "ThunderStorm", "Snow" })
-{
-    host.Weather(weather);
-    host.Frames(150);
-}
+    host.Turn(weather, 150);
+host.Weather("Clear");        // shown now, as the game's debug switch does
+host.Frames(60);
 host.Weather(null);
-host.WorldTime(1200 * 1.9);   // night of the first day
+host.WorldTime(1200 * 3.9);   // night
 host.Frames(90);
 host.LeaveWorld();
 host.Frames(10);

@@ -49,6 +49,7 @@ public sealed class StandInHost
         scene.AddComponent<MenuScene>().m_dirLight = sun;
         new GameObject("FejdStartup").transform.SetParent(Title.transform);
         Title.transform.Find("FejdStartup").gameObject.AddComponent<FejdStartup>();
+        RenderSettings.skybox = SkyMaterial();
         RenderSettings.fog = true;
         RenderSettings.fogColor = new Color(0.6f, 0.65f, 0.7f);
         RenderSettings.fogDensity = 0.004f;
@@ -76,6 +77,10 @@ public sealed class StandInHost
         var sun = new GameObject("Sun", typeof(Light)).GetComponent<Light>();
         sun.type = LightType.Directional;
         sun.transform.SetParent(World.transform);
+        RenderSettings.skybox = SkyMaterial();
+        var clouds = new GameObject("Clouds", typeof(MeshRenderer));
+        clouds.transform.SetParent(World.transform);
+        clouds.GetComponent<MeshRenderer>().sharedMaterial = new Material(new Shader("Custom/Clouds")) { name = "clouds" };
         var env = World.AddComponent<EnvMan>();
         env.m_dirLight = sun;
         env.m_environments.AddRange(Environments(World.transform));
@@ -112,6 +117,24 @@ public sealed class StandInHost
 
     // Shows this weather now, as the game's debug switch does; null lets the game pick again.
     public void Weather(string name) => EnvMan.instance.m_debugEnv = name ?? "";
+
+    // Puts the player at (x, z) on the ground, or on the water where the ground lies under it,
+    // the camera at eye height.
+    public void Stand(float x, float z)
+    {
+        float ground = ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z));
+        Player.m_localPlayer.transform.position = new Vector3(x, Mathf.Max(ground, ZoneSystem.instance.m_waterLevel) + 1.8f, z);
+    }
+
+    // The game's own pick of a weather, which the plug-in does not take as forced: every biome
+    // offers only this weather, and the next weather period begins.
+    public void Turn(string weather, int frames = 90)
+    {
+        foreach (var biome in EnvMan.instance.m_biomes)
+            biome.m_environments = new List<EnvEntry> { new EnvEntry { m_environment = weather, m_weight = 1f } };
+        WorldTime(ZNet.instance.GetTimeSeconds() + EnvMan.instance.m_environmentDuration);
+        Frames(frames);
+    }
 
     // Jumps the world clock, e.g. to another time of day.
     public void WorldTime(double seconds) => ZNet.instance.SetNetTime(seconds);
@@ -151,7 +174,19 @@ public sealed class StandInHost
         yield return new EnvSetup { m_name = "Mistlands", m_fogDensityDay = 0.06f, m_fogDensityMorning = 0.08f };
     }
 
-    // The location whose fireflies the plug-in copies: a prefab holding its swarm's particles.
+    // The game's sky material: its scattering, ground, thickness and moon.
+    private static Material SkyMaterial()
+    {
+        var sky = new Material(new Shader("Custom/Skybox")) { name = "Sky" };
+        sky.SetColor("_SkyTint", new Color(0.5f, 0.6f, 0.8f));
+        sky.SetColor("_GroundColor", new Color(0.35f, 0.33f, 0.3f));
+        sky.SetFloat("_AtmosphereThickness", 1f);
+        sky.SetColor("_MoonColor", new Color(0.9f, 0.9f, 1f));
+        sky.SetFloat("_MoonSize", 0.04f);
+        return sky;
+    }
+
+    // The location whose fireflies the plug-in copies: a prefab holding its swarm's particles and light.
     private static GameObject Clearing(Transform parent)
     {
         var prefab = new GameObject("BigRockClearing");
@@ -163,7 +198,7 @@ public sealed class StandInHost
             child.SetParent(at);
             at = child;
         }
-        new GameObject("Particle System", typeof(ParticleSystem)).transform.SetParent(at);
+        new GameObject("Particle System", typeof(ParticleSystem), typeof(Light)).transform.SetParent(at);
         prefab.SetActive(false);
         return prefab;
     }
