@@ -135,7 +135,14 @@ public class EnvMan : MonoBehaviour
         long period = m_environmentDuration > 0 ? (long)Math.Floor(seconds / m_environmentDuration) : 0L;
         BiomeSector sector = GetBiome();
         Heightmap.Biome biome = sector != null ? sector.Biome : m_currentBiome;
-        if (period != m_environmentPeriod || biome != m_currentBiome || m_currentEnv == null)
+        // The debug switch's weather is blended in as a picked one would be, and no period is kept meanwhile.
+        if (!string.IsNullOrEmpty(m_debugEnv) && GetEnv(m_debugEnv) != null)
+        {
+            m_environmentPeriod = -1;
+            m_currentBiome = biome;
+            QueueEnvironment(GetEnv(m_debugEnv));
+        }
+        else if (period != m_environmentPeriod || biome != m_currentBiome || m_currentEnv == null)
         {
             m_environmentPeriod = period;
             m_currentBiome = biome;
@@ -366,9 +373,10 @@ public class EnvMan : MonoBehaviour
 
     public void SetForceEnvironment(string env) => m_forceEnv = env ?? "";
 
+    // A forced weather (a dungeon's) stands in for the current one; the debug switch's is blended into it.
     public EnvSetup GetCurrentEnvironment()
     {
-        string name = GetEnvironmentOverride();
+        string name = m_forceEnv;
         if (!string.IsNullOrEmpty(name))
         {
             EnvSetup forced = GetEnv(name);

@@ -342,6 +342,8 @@ namespace UnityEngine
             Pool.Clear();
         }
 
+        // What a host's stand-in graphics card drew (Graphics.Device), four floats a pixel; null while nothing was.
+        public float[] Drawn;
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public bool sRGB { get; }
