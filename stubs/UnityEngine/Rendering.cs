@@ -541,7 +541,9 @@ namespace UnityEngine.Rendering
             this.name = name;
         }
 
-        public string name { get; }
+        private readonly string _name;
+        // The tag left unset (none) is named "", as on the engine.
+        public string name { get => _name ?? ""; private init => _name = value; }
 
         public bool Equals(ShaderTagId other) => name == other.name;
         public override bool Equals(object obj) => obj is ShaderTagId other && Equals(other);
