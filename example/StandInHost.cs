@@ -118,6 +118,9 @@ public sealed class StandInHost
     // Shows this weather now, as the game's debug switch does; null lets the game pick again.
     public void Weather(string name) => EnvMan.instance.m_debugEnv = name ?? "";
 
+    // Forces this weather over the game's own, as a dungeon does; null ends it.
+    public void Force(string name) => EnvMan.instance.SetForceEnvironment(name);
+
     // Puts the player at (x, z) on the ground, or on the water where the ground lies under it,
     // the camera at eye height.
     public void Stand(float x, float z)

@@ -71,14 +71,14 @@ public class CoreTests
     public void TheWeatherStateComesFromTheGameForcedOrBlended()
     {
         var host = Harness.InWorld();
-        host.Weather("ThunderStorm");
+        host.Force("ThunderStorm");
         host.Frames(3);
         Assert.Equal("ThunderStorm", Weather.Current.Environment);
         Assert.Equal(1f, Weather.Current.Rain);
         Assert.True(Weather.Current.Forced);
 
         // The game itself moves on from clear to rain in the next period: the state blends.
-        host.Weather(null);
+        host.Force(null);
         Only("Clear");
         host.WorldTime(EnvMan.instance.m_environmentDuration * 2 + 1);
         host.Frames(90);

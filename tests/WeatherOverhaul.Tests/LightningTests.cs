@@ -69,7 +69,7 @@ public class LightningTests
 
             times.Clear();
             host = World("Rain");
-            host.Weather("ThunderStorm");                     // shown now from the settings: no lightning of ours
+            host.Force("ThunderStorm");                       // forced over the game's own, as in a dungeon: no lightning of ours
             host.Frames(60, 1f);
             Assert.Empty(times);
         }
@@ -235,7 +235,7 @@ public class LightningTests
         Assert.True(swarm.GetComponent<Light>().intensity > 0f);
 
         host.Weather("Rain");
-        host.Frames(200);
+        host.Frames(400);
         Assert.Equal(0f, Fireflies.Presence);
         Assert.False(root.activeSelf);
     }

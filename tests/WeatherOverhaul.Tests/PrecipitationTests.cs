@@ -248,8 +248,8 @@ public class PrecipitationTests
         var host = OnGround();
         Turn(host, "Rain");
         Assert.True(GameParticles("Rain").forceRenderingOff);
-        // The game's debug switch forces a weather: not ours to draw, nor to fade out.
-        host.Weather("Clear");
+        // A weather forced over the game's own (a dungeon's): not ours to draw, nor to fade out.
+        host.Force("Clear");
         host.Frames(1);
         Assert.Null(Named(Rainfall.RootName));
         Assert.False(GameParticles("Rain").forceRenderingOff);

@@ -219,7 +219,7 @@ public class SettingsWindowTests : IDisposable
         Click("Item Snow");
         Click("Button Show this weather now");
         Assert.Equal("Snow", EnvMan.instance.m_debugEnv);
-        host.Frames(2);
+        host.Frames(90);                                  // the game's blend into it
         Assert.Equal("Snow", EnvMan.instance.GetCurrentEnvironment().m_name);
         var button = Find("Button Show this weather now");
         Assert.Equal("Stop showing", button.GetComponentInChildren<TextMeshProUGUI>().text);
