@@ -11,6 +11,8 @@ using UnityEngine.PostProcessing;
 using UnityEngine.Rendering;
 using Xunit;
 
+using static WeatherOverhaul.Tests.Harness;
+
 namespace WeatherOverhaul.Tests;
 
 public class AirTests : IDisposable
@@ -33,11 +35,6 @@ public class AirTests : IDisposable
         return host;
     }
 
-    private static ConfigEntry<T> Entry<T>(StandInHost host, string section, string key)
-    {
-        Assert.True(host.Plugin.Config.TryGetEntry(section, key, out ConfigEntry<T> entry), key);
-        return entry;
-    }
 
     // The fog pass's own material: the first made with the air shader (the reflections' copy follows).
     private static Vector4 Air(string property) => Resources.FindObjectsOfTypeAll<Material>()
@@ -67,7 +64,7 @@ public class AirTests : IDisposable
         Assert.True(EnvManFogPatch.Have);
         float ours = RenderSettings.fogDensity;
         Assert.InRange(ours, 0.0005f, EnvManFogPatch.VanillaDensity / 3f);
-        Entry<bool>(host, "Air", "Enabled").Value = false;
+        Entry<bool>("Air", "Enabled").Value = false;
         host.Frames(3);
         Assert.False(WeatherDiagnostics.AirActive);
         Assert.Equal(EnvManFogPatch.VanillaDensity, RenderSettings.fogDensity);
@@ -116,19 +113,19 @@ public class AirTests : IDisposable
     public void HazeLevelsSetTheNearHazeAndAHandEditMakesThemCustom()
     {
         var host = Start("Rain");
-        var level = Entry<Haze>(host, "Air", "Haze");
+        var level = Entry<Haze>("Air", "Haze");
         level.Value = Haze.Thick;
-        Assert.Equal(0.8f, Entry<float>(host, "Air", "NearHaze").Value);
-        Assert.Equal(250f, Entry<float>(host, "Air", "NearHazeDistance").Value);
-        Assert.Equal(0.85f, Entry<float>(host, "Air", "FarLandsHaze").Value);
+        Assert.Equal(0.8f, Entry<float>("Air", "NearHaze").Value);
+        Assert.Equal(250f, Entry<float>("Air", "NearHazeDistance").Value);
+        Assert.Equal(0.85f, Entry<float>("Air", "FarLandsHaze").Value);
         host.Frames(2);
         // The near haze: the game's density, capped, times NearHaze, fading out over the distance.
         var near = Air("_WO_AirNear");
         Assert.Equal(Mathf.Min(EnvManFogPatch.VanillaDensity, HeightFog.NearHazeMaxGameFog) * 0.8f, near.x, 6);
         Assert.Equal(250f, near.y);
-        Entry<float>(host, "Air", "NearHazeDistance").Value = 400f;
+        Entry<float>("Air", "NearHazeDistance").Value = 400f;
         Assert.Equal(Haze.Custom, level.Value);
-        Assert.Equal(0.8f, Entry<float>(host, "Air", "NearHaze").Value);
+        Assert.Equal(0.8f, Entry<float>("Air", "NearHaze").Value);
         host.Quit();
     }
 
@@ -187,7 +184,7 @@ public class AirTests : IDisposable
         try
         {
             var host = Start("Clear");
-            Entry<float>(host, "Air", "FarLandsHaze").Value = 0.5f;
+            Entry<float>("Air", "FarLandsHaze").Value = 0.5f;
             host.Frames(2);
             Assert.Equal(8000f, WeatherDiagnostics.AirTerrainSize);
             Assert.Equal(100f, Air("_WO_AirTerrain").x);
@@ -214,7 +211,7 @@ public class AirTests : IDisposable
         host.Frames(3);
         Assert.False(profile.fog.enabled);
         Assert.True(WeatherDiagnostics.AirPostFogOff);
-        Entry<bool>(host, "Air", "Enabled").Value = false;
+        Entry<bool>("Air", "Enabled").Value = false;
         host.Frames(2);
         Assert.True(profile.fog.enabled);
         Assert.False(WeatherDiagnostics.AirPostFogOff);
@@ -225,9 +222,9 @@ public class AirTests : IDisposable
     public void LightShaftsRunOnHighWithTheirTuningAndLampsGlowInTheHaze()
     {
         var host = Harness.InWorld();
-        Entry<ProfileSetting>(host, "General", "Profile").Value = ProfileSetting.High;
-        Entry<float>(host, "Air", "VolumetricGlow").Value = 3f;
-        Entry<float>(host, "Air", "ShaftSide").Value = 0.25f;
+        Entry<ProfileSetting>("General", "Profile").Value = ProfileSetting.High;
+        Entry<float>("Air", "VolumetricGlow").Value = 3f;
+        Entry<float>("Air", "ShaftSide").Value = 0.25f;
         host.Stand(0f, 0f);
         var eye = Camera.main.transform.position;
         var torch = new GameObject("Torch", typeof(Light));
@@ -242,7 +239,7 @@ public class AirTests : IDisposable
         Assert.Equal(1, WeatherDiagnostics.AirLamps);
         Assert.Equal(1, AirLamps.Current.Count);
         // With no glow the lamps are left out of the haze.
-        Entry<float>(host, "Air", "LampGlow").Value = 0f;
+        Entry<float>("Air", "LampGlow").Value = 0f;
         host.Frames(2);
         Assert.Equal(0, WeatherDiagnostics.AirLamps);
         Assert.Equal(0f, Volume("_WO_VolGlow").w);
@@ -253,7 +250,7 @@ public class AirTests : IDisposable
     public void TheNorthernAirStyleGivesTheSkyMoreOzoneThanEarth()
     {
         var host = Start("Clear");
-        var style = Entry<AirStyle>(host, "Air", "AirStyle");
+        var style = Entry<AirStyle>("Air", "AirStyle");
         Assert.Equal(AirStyle.North, style.Value);
         style.Value = AirStyle.Earth;
         host.Frames(5);

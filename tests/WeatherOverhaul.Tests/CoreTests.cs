@@ -5,14 +5,14 @@ using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
+using static WeatherOverhaul.Tests.Harness;
+
 namespace WeatherOverhaul.Tests;
 
 // The module host, the quality profile, the weather state the plug-in reads from the game, and the
 // world's joins (biome border hold, terrain changes), each through the started plug-in.
 public class CoreTests
 {
-    private static ConfigEntry<T> Entry<T>(StandInHost host, string section, string key) =>
-        (ConfigEntry<T>)host.Plugin.Config[new ConfigDefinition(section, key)];
 
     private static ModuleState State(string module) =>
         WeatherDiagnostics.Modules.First(m => m.Name == module).State;
@@ -24,12 +24,12 @@ public class CoreTests
         Assert.All(WeatherDiagnostics.Modules, m => Assert.Equal(ModuleState.Running, m.State));
         Assert.NotEqual(OwnershipFlags.None, Ownership.Current);
 
-        Entry<bool>(host, "Puddles", "Enabled").Value = false;
+        Entry<bool>("Puddles", "Enabled").Value = false;
         host.Frames(2);
         Assert.Equal(ModuleState.Off, State("Puddles"));
         Assert.Equal(ModuleState.Running, State("Sky"));
 
-        Entry<bool>(host, "General", "Enabled").Value = false;
+        Entry<bool>("General", "Enabled").Value = false;
         host.Frames(2);
         Assert.All(WeatherDiagnostics.Modules, m => Assert.NotEqual(ModuleState.Running, m.State));
         Assert.Equal(OwnershipFlags.None, Ownership.Current);
@@ -55,7 +55,7 @@ public class CoreTests
     public void TheProfileFollowsTheSettingLiveAndDetectionTakesTheWeakestPart()
     {
         var host = Harness.InWorld();
-        Entry<ProfileSetting>(host, "General", "Profile").Value = ProfileSetting.High;
+        Entry<ProfileSetting>("General", "Profile").Value = ProfileSetting.High;
         host.Frames(2);
         Assert.True(Harness.Logged("[core] profile now High"));
         Assert.Equal(HardwareTier.High, WeatherDiagnostics.Tier);
@@ -105,7 +105,7 @@ public class CoreTests
     {
         var host = Harness.InWorld();
         Assert.True(Harness.Logged("[core] per-weather settings for "));
-        Entry<float>(host, "Weathers", "Rain - Light").Value = 2f;
+        Entry<float>("Weathers", "Rain - Light").Value = 2f;
         host.Weather("Rain");
         host.Frames(3);
         Assert.Equal(2f, Weather.Current.Tune.Light, 3);

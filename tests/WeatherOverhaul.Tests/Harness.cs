@@ -1,6 +1,7 @@
 // What the tests share: one engine at a time (the stand-ins keep statics), and the plug-in started
 // through the example's stand-in host, as BepInEx and the game would start it.
 using System.Linq;
+using BepInEx.Configuration;
 using Example;
 using Xunit;
 
@@ -20,4 +21,11 @@ internal static class Harness
     }
 
     public static bool Logged(string text) => StandInHost.Log.Any(l => l.Contains(text));
+
+    // The started plug-in's config entry.
+    public static ConfigEntry<T> Entry<T>(string section, string key)
+    {
+        Assert.True(WeatherOverhaulPlugin.Instance.Config.TryGetEntry(section, key, out ConfigEntry<T> entry), key);
+        return entry;
+    }
 }

@@ -7,14 +7,14 @@ using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
+using static WeatherOverhaul.Tests.Harness;
+
 namespace WeatherOverhaul.Tests;
 
 // Lightning (strikes, bolts, cloud flashes, thunder, the game's thunder, biome storms) and the
 // fireflies, each through the started plug-in in the stand-in world.
 public class LightningTests
 {
-    private static ConfigEntry<T> Entry<T>(StandInHost host, string section, string key) =>
-        (ConfigEntry<T>)host.Plugin.Config[new ConfigDefinition(section, key)];
 
     // A world whose every biome picks this weather itself (not forced), at a fixed world time.
     private static StandInHost World(string weather, double time = 5000, string seed = "standin", Action setUp = null)
@@ -198,7 +198,7 @@ public class LightningTests
         Assert.Equal(run, WeatherDiagnostics.GameFlashesRun);
         Assert.InRange(timer.Value, 0.001f, thunder.m_strikeIntervalMax);   // drawn again, so the game keeps striking
 
-        Entry<bool>(host, "Lightning", "Enabled").Value = false;
+        Entry<bool>("Lightning", "Enabled").Value = false;
         host.Frames(60, 0.5f);
         Assert.True(WeatherDiagnostics.GameFlashesRun > run);
     }
@@ -207,7 +207,7 @@ public class LightningTests
     public void PlainsStormsTurnTheRainOfThePlainsStormyAndNowhereElse()
     {
         var host = World("Rain");
-        Entry<float>(host, "Lightning", "PlainsStorms").Value = 1f;
+        Entry<float>("Lightning", "PlainsStorms").Value = 1f;
         host.Frames(5);
         Assert.False(Harness.Logged("storms here this period"));   // the Meadows have no storm share
 

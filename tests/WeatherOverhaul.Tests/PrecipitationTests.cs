@@ -23,19 +23,6 @@ public class PrecipitationTests
         return host;
     }
 
-    // The game's own pick of a weather (a forced one the plug-in leaves alone): every biome
-    // offers only this weather, and the next weather period begins.
-    static void Turn(StandInHost host, string weather, int frames = 90)
-    {
-        foreach (var biome in EnvMan.instance.m_biomes)
-        {
-            biome.m_environments.Clear();
-            biome.m_environments.Add(new EnvEntry { m_environment = weather, m_weight = 1f });
-        }
-        host.WorldTime(ZNet.instance.GetTimeSeconds() + EnvMan.instance.m_environmentDuration);
-        host.Frames(frames);
-    }
-
     // A box of the world on a layer, its components woken together as a prefab's are.
     static GameObject Thing(StandInHost host, string name, Vector3 at, Vector3 size, string layer, params Type[] parts) =>
         Thing(host, name, at, size, layer, null, parts);
@@ -59,11 +46,8 @@ public class PrecipitationTests
     static ParticleSystemRenderer GameParticles(string weather) =>
         EnvMan.instance.m_environments.First(e => e.m_name == weather).m_psystems[0].GetComponentInChildren<ParticleSystemRenderer>(true);
 
-    static void Set<T>(StandInHost host, string key, T value, string section = "Precipitation")
-    {
-        Assert.True(host.Plugin.Config.TryGetEntry(section, key, out BepInEx.Configuration.ConfigEntry<T> entry));
-        entry.Value = value;
-    }
+    static void Set<T>(StandInHost host, string key, T value, string section = "Precipitation") =>
+        Harness.Entry<T>(section, key).Value = value;
 
     static T Field<T>(object o, string name) =>
         (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
@@ -80,7 +64,7 @@ public class PrecipitationTests
     public void SnowFallsAroundTheCameraInPlaceOfTheGamesAndGivesItBack()
     {
         var host = OnGround();
-        Turn(host, "Snow");
+        host.Turn("Snow");
         var root = Named(Snowfall.RootName);
         Assert.NotNull(root);
         Assert.Equal(Camera.main.transform.position, root.transform.position);
@@ -94,7 +78,7 @@ public class PrecipitationTests
         Assert.True(GameParticles("Snow").forceRenderingOff);
 
         // Once the snow ends, the last flakes fall out before the game's snow is handed back.
-        Turn(host, "Clear", 30);
+        host.Turn("Clear", 30);
         Assert.True(GameParticles("Snow").forceRenderingOff);
         host.Frames(600);
         Assert.Null(Named(Snowfall.RootName));
@@ -108,7 +92,7 @@ public class PrecipitationTests
         var host = OnGround();
         Set(host, "RainIntensity", 2f);
         Windy("Rain", 0.5f);
-        Turn(host, "Rain");
+        host.Turn("Rain");
         var root = Named(Rainfall.RootName);
         Assert.NotNull(root);
         var layer = root.transform.Find("Rain layer 0").GetComponent<ParticleSystem>();
@@ -140,7 +124,7 @@ public class PrecipitationTests
         Lamp("torch", new Vector3(3f, 41f, 2f));
         Lamp("far torch", new Vector3(60f, 41f, 0f));
         Lamp("WeatherOverhaul lamp", new Vector3(1f, 41f, 0f));
-        Turn(host, "Rain");
+        host.Turn("Rain");
         Assert.Equal(1, Shader.GetGlobalInt("_WO_RainLightCount"));
         Assert.Equal(new Vector4(3f, 41f, 2f, 8f), Shader.GetGlobalVectorArray("_WO_RainLights")[0]);
         Assert.Equal(1, WeatherDiagnostics.RainLightsLive);
@@ -161,7 +145,7 @@ public class PrecipitationTests
             go => go.GetComponent<Fireplace>().m_startFuel = 0f, typeof(ZNetView), typeof(Fireplace));
         // The world wets through in 5 s of rain, and the steam grows with it.
         Set(host, "WetSeconds", 5f, "WetSurfaces");
-        Turn(host, "Rain", 180);
+        host.Turn("Rain", 180);
         // Only the burning fire with the sky above it.
         Assert.Equal(1, WeatherDiagnostics.FlamesWatched);
         var steam = Named(FireSteam.RootName).GetComponent<ParticleSystem>();
@@ -173,7 +157,7 @@ public class PrecipitationTests
     public void APieceBuiltNearTheCameraIsShelterAtOnce()
     {
         var host = OnGround();
-        Turn(host, "Snow", 30);
+        host.Turn("Snow", 30);
         var support = Field<SupportField>(Field<Snowfall>(PrecipitationPatches.Module, "_snowfall"), "occlusion");
         var under = new Vector3(2f, 40f, 2f);
         Assert.True(support.TryHeight(under, out float before));
@@ -205,7 +189,7 @@ public class PrecipitationTests
     {
         var host = OnGround();
         Windy("Snow", 1f);
-        Turn(host, "Snow");
+        host.Turn("Snow");
         var grains = Named(GroundSnow.RootName).GetComponentInChildren<ParticleSystem>();
         Assert.True(WeatherDiagnostics.GroundDriftVolume);
         Assert.True(grains.particleCount > 0);
@@ -225,7 +209,7 @@ public class PrecipitationTests
         try
         {
             PrecipitationSurface.Height = (p, collider) => collider + 2f;
-            Turn(host, "Snow");
+            host.Turn("Snow");
             Assert.Equal(42f, Volume().GetVector("_BoxMin").y, 3);
 
             // A jump rebuilds the field at the new spot, asking the new provider.
@@ -246,7 +230,7 @@ public class PrecipitationTests
     public void AForcedWeatherStopsOurFallAtOnceAndHandsTheGamesBack()
     {
         var host = OnGround();
-        Turn(host, "Rain");
+        host.Turn("Rain");
         Assert.True(GameParticles("Rain").forceRenderingOff);
         // A weather forced over the game's own (a dungeon's): not ours to draw, nor to fade out.
         host.Force("Clear");
@@ -260,7 +244,7 @@ public class PrecipitationTests
     public void RainTurnedOffFadesOutBeforeTheGamesRainComesBack()
     {
         var host = OnGround();
-        Turn(host, "Rain");
+        host.Turn("Rain");
         Set(host, "Rain", false);
         host.Frames(30);
         Assert.Equal(0f, WeatherDiagnostics.RainDensity);
@@ -278,7 +262,7 @@ public class PrecipitationTests
         host.Plugin.Config.TryGetEntry("General", "Profile", out BepInEx.Configuration.ConfigEntry<ProfileSetting> profile);
         profile.Value = ProfileSetting.Low;
         Windy("Snow", 1f);
-        Turn(host, "Snow");
+        host.Turn("Snow");
         var layer = Named(Snowfall.RootName).transform.Find("Snow layer 0").GetComponent<ParticleSystem>();
         Assert.Equal(520f * 0.5f, layer.emission.rateOverTime.constant, 2);
         Assert.True(Named(GroundSnow.RootName).GetComponentInChildren<ParticleSystem>().particleCount > 0);

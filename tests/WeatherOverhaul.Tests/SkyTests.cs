@@ -11,6 +11,8 @@ using UnityEngine.Rendering;
 using UnityStandardAssets.ImageEffects;
 using Xunit;
 
+using static WeatherOverhaul.Tests.Harness;
+
 namespace WeatherOverhaul.Tests;
 
 public class SkyTests
@@ -49,11 +51,6 @@ public class SkyTests
         return host;
     }
 
-    private static ConfigEntry<T> Entry<T>(StandInHost host, string section, string key)
-    {
-        Assert.True(host.Plugin.Config.TryGetEntry(section, key, out ConfigEntry<T> entry));
-        return entry;
-    }
 
     [Fact]
     public void ThePhysicalSkyReplacesTheGameSkyAndItsAirFollowsBiomeAndRain()
@@ -137,7 +134,7 @@ public class SkyTests
             Assert.Equal(1, WeatherDiagnostics.YggdrasilBehindClouds);
             Assert.True(WeatherDiagnostics.YggdrasilDrawn > 0);
             string medium = WeatherDiagnostics.CloudQualityInUse;
-            Entry<ProfileSetting>(host, "General", "Profile").Value = ProfileSetting.High;
+            Entry<ProfileSetting>("General", "Profile").Value = ProfileSetting.High;
             host.Frames(5);
             Assert.NotEqual(medium, WeatherDiagnostics.CloudQualityInUse);
         }
@@ -182,7 +179,7 @@ public class SkyTests
         Natural(host, "Clear", 0.95);
         Color game = EnvMan.instance.m_environments[0].m_ambColorNight;
         Assert.True(RenderSettings.ambientLight.g <= game.g + 0.01f, $"off {RenderSettings.ambientLight}");
-        Entry<float>(host, "Lighting", "NightAmbientBoost").Value = 0.5f;
+        Entry<float>("Lighting", "NightAmbientBoost").Value = 0.5f;
         host.Frames(3);
         Assert.True(RenderSettings.ambientLight.g > game.g + 0.02f, $"on {RenderSettings.ambientLight}");
         host.Quit();
@@ -235,7 +232,7 @@ public class SkyTests
         Assert.Equal("Sky (WeatherOverhaul night layer)", RenderSettings.skybox.name);
         Assert.Equal(-Mathf.Sin(3.6f * Mathf.Deg2Rad), sun.transform.forward.y, 4);
         RenderSettings.fogDensity = 0.05f;   // painted over while the menu shows
-        Entry<bool>(host, "Sky", "MainMenu").Value = false;
+        Entry<bool>("Sky", "MainMenu").Value = false;
         host.Frames(2);
         Assert.Equal(0.004f, RenderSettings.fogDensity);
         Assert.Equal(new Color(0.6f, 0.65f, 0.7f), RenderSettings.fogColor);

@@ -148,8 +148,7 @@ public class SnowCoverTests
         Until(host, () => rock.transform.Find("WeatherOverhaul snow cap") != null);
         var cap = rock.transform.Find("WeatherOverhaul snow cap");
         Assert.NotNull(cap);
-        Assert.True(host.Plugin.Config.TryGetEntry<bool>("SnowCover", "RockCaps", out var rockCaps));
-        rockCaps.Value = false;
+        Harness.Entry<bool>("SnowCover", "RockCaps").Value = false;
         host.Frames(65);
         Assert.Same(original, rock.sharedMaterial);
         Assert.True(cap == null);

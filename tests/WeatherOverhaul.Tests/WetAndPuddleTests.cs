@@ -164,11 +164,7 @@ public class WetAndPuddleTests : IDisposable
 
     private static float ShelterMapHalf => 0.75f * 128 * 0.5f;
 
-    private static void Set<T>(string section, string key, T value)
-    {
-        Assert.True(WeatherOverhaulPlugin.Instance.Config.TryGetEntry(section, key, out ConfigEntry<T> entry), key);
-        entry.Value = value;
-    }
+    private static void Set<T>(string section, string key, T value) => Harness.Entry<T>(section, key).Value = value;
 
     private static CommandBuffer[] WetBuffers() =>
         Camera.main.GetCommandBuffers(CameraEvent.BeforeReflections).Where(b => b.name == WetBuffer).ToArray();
