@@ -215,6 +215,16 @@ public class AirTests : IDisposable
         host.Frames(2);
         Assert.True(profile.fog.enabled);
         Assert.False(WeatherDiagnostics.AirPostFogOff);
+
+        // Another plug-in holding the same switch (PostFogClaims) keeps it off after ours lets go,
+        // and gives back the state the first holder found.
+        Entry<bool>("Air", "Enabled").Value = true;
+        host.Frames(2);
+        Assert.True(BrateRix.Shared.PostFogClaims.Claim(profile, profile.fog.enabled));
+        Entry<bool>("Air", "Enabled").Value = false;
+        host.Frames(2);
+        Assert.False(profile.fog.enabled);
+        Assert.True(BrateRix.Shared.PostFogClaims.Release(profile, false, out bool found) && found);
         host.Quit();
     }
 
