@@ -1,7 +1,7 @@
 using System;
 
-namespace WeatherOverhaul
-{
+namespace WeatherOverhaul;
+
 // How wet the world is after the rain. Value fills with the rain (full after wetSeconds of full
 // rain; a lighter rain fills slower) and dries over dryMinutes once the rain stops. Film is the
 // gleam of standing water: it follows the rain and is gone within seconds after it.
@@ -46,5 +46,4 @@ internal sealed class WetnessModel
         Film += (target - Film) * (1f - (float)Math.Exp(-dt / tau));
         if (Film < 0.002f && target == 0f) Film = 0f;
     }
-}
 }

@@ -149,8 +149,9 @@ public class PrecipitationTests
         // Only the burning fire with the sky above it.
         Assert.Equal(1, WeatherDiagnostics.FlamesWatched);
         var steam = Named(FireSteam.RootName).GetComponent<ParticleSystem>();
+        // Counted in the module's tick, before the frame's particle step emits more.
         Assert.True(steam.particleCount > 0);
-        Assert.Equal(steam.particleCount, WeatherDiagnostics.FireSteamLive);
+        Assert.InRange(WeatherDiagnostics.FireSteamLive, 1, steam.particleCount);
     }
 
     [Fact]
