@@ -133,10 +133,19 @@ public sealed class StandInHost
     // offers only this weather, and the next weather period begins.
     public void Turn(string weather, int frames = 90)
     {
-        foreach (var biome in EnvMan.instance.m_biomes)
-            biome.m_environments = new List<EnvEntry> { new EnvEntry { m_environment = weather, m_weight = 1f } };
+        Offer(weather);
         WorldTime(ZNet.instance.GetTimeSeconds() + EnvMan.instance.m_environmentDuration);
         Frames(frames);
+    }
+
+    // Every biome offers only these weathers, equally likely, from its next pick on.
+    public static void Offer(params string[] weathers)
+    {
+        foreach (var biome in EnvMan.instance.m_biomes)
+        {
+            biome.m_environments = new List<EnvEntry>();
+            foreach (var weather in weathers) biome.m_environments.Add(new EnvEntry { m_environment = weather, m_weight = 1f });
+        }
     }
 
     // Jumps the world clock, e.g. to another time of day.

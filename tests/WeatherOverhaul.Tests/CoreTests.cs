@@ -79,11 +79,11 @@ public class CoreTests
 
         // The game itself moves on from clear to rain in the next period: the state blends.
         host.Force(null);
-        Only("Clear");
+        StandInHost.Offer("Clear");
         host.WorldTime(EnvMan.instance.m_environmentDuration * 2 + 1);
         host.Frames(90);
         Assert.Equal("Clear", Weather.Current.Environment);
-        Only("Rain");
+        StandInHost.Offer("Rain");
         host.WorldTime(EnvMan.instance.m_environmentDuration * 3 + 1);
         host.Frames(20);
         var s = Weather.Current;
@@ -92,12 +92,6 @@ public class CoreTests
         Assert.Equal("Clear", s.FromEnvironment);
         Assert.InRange(s.Transition, 0.01f, 0.99f);
         Assert.InRange(s.Rain, 0.01f, 0.99f);
-    }
-
-    private static void Only(string weather)
-    {
-        foreach (var biome in EnvMan.instance.m_biomes)
-            biome.m_environments = new() { new EnvEntry { m_environment = weather } };
     }
 
     [Fact]

@@ -21,11 +21,7 @@ public class LightningTests
     {
         var host = StandInHost.Load(StandInHost.TempRoot());
         host.EnterWorld(seed);
-        foreach (var biome in EnvMan.instance.m_biomes)
-        {
-            biome.m_environments.Clear();
-            biome.m_environments.Add(new EnvEntry { m_environment = weather, m_weight = 1f });
-        }
+        StandInHost.Offer(weather);
         setUp?.Invoke();
         host.WorldTime(time);
         host.Frames(5);

@@ -17,19 +17,10 @@ namespace WeatherOverhaul.Tests;
 
 public class SkyTests
 {
-    private static void Offer(params string[] weathers)
-    {
-        foreach (var biome in EnvMan.instance.m_biomes)
-        {
-            biome.m_environments = new List<EnvEntry>();
-            foreach (var w in weathers) biome.m_environments.Add(new EnvEntry { m_environment = w, m_weight = 1f });
-        }
-    }
-
     // The game itself picks this weather on the next day (not forced): every biome offers only it.
     private static void Natural(StandInHost host, string weather, double dayFraction = 0.5)
     {
-        Offer(weather);
+        StandInHost.Offer(weather);
         var env = EnvMan.instance;
         double day = Math.Floor(ZNet.instance.GetTimeSeconds() / env.m_dayLengthSec) + 1;
         host.WorldTime((day + dayFraction) * env.m_dayLengthSec);
@@ -147,7 +138,7 @@ public class SkyTests
     public void AFrontApproachesBeforeTheGameChangesTheWeatherAndBlendsItsLight()
     {
         var host = World();
-        Offer("Clear", "ThunderStorm");
+        StandInHost.Offer("Clear", "ThunderStorm");
         var env = EnvMan.instance;
         var select = AccessTools.Method(typeof(EnvMan), "SelectWeightedEnvironment");
         var list = EnvMan.instance.m_biomes[0].m_environments;
