@@ -7,6 +7,8 @@ using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
+using UnityEngine.PostProcessing;
+using UnityStandardAssets.ImageEffects;
 using WeatherOverhaul;
 
 namespace Example;
@@ -36,7 +38,8 @@ public sealed class StandInHost
 
     public void Frames(int count, float dt = 1f / 30f) => PlayerLoop.Run(count, dt);
 
-    // The title scene: its manager, its scenery with its own sun, and the menu camera.
+    // The title scene: its manager, its scenery with its own sun, and the menu camera (with its sun
+    // shafts, as every camera of the game's).
     public void ShowTitle()
     {
         Title = new GameObject("Title");
@@ -56,7 +59,8 @@ public sealed class StandInHost
     }
 
     // Leaves the title screen and builds a world: its systems, the weathers of each biome, a
-    // player with a camera, and the terrain chunks around the spawn.
+    // player with a camera (its sun shafts and post-processing fog as the game's), and the terrain
+    // chunks around the spawn.
     public void EnterWorld(string seed = "standin")
     {
         if (Title != null) Object.DestroyImmediate(Title);
@@ -99,7 +103,11 @@ public sealed class StandInHost
         player.transform.SetParent(World.transform);
         player.AddComponent<ZNetView>();
         player.AddComponent<Player>().SetLocalPlayer();
-        Camera(World).transform.SetParent(player.transform, false);
+        var eye = Camera(World);
+        eye.transform.SetParent(player.transform, false);
+        var postProcessing = new PostProcessingProfile { name = "Post-processing" };
+        postProcessing.fog.enabled = true;
+        eye.gameObject.AddComponent<PostProcessingBehaviour>().profile = postProcessing;
         var material = new Material(new Shader("Custom/Heightmap"));
         for (int x = -1; x <= 1; x++)
             for (int z = -1; z <= 1; z++)
@@ -168,6 +176,9 @@ public sealed class StandInHost
         go.transform.SetParent(parent.transform);
         var camera = go.GetComponent<Camera>();
         camera.renderingPath = RenderingPath.DeferredShading;
+        var shafts = go.AddComponent<SunShafts>();
+        shafts.sunShaftsShader = new Shader("Hidden/SunShaftsComposite");
+        shafts.simpleClearShader = new Shader("Hidden/SimpleClear");
         return camera;
     }
 

@@ -59,10 +59,24 @@ public class FejdStartup : MonoBehaviour
     }
 }
 
-// The title screen's scenery, with its own sun.
+// The title screen's scenery, with its own sun, whose direction and colour it gives the shaders each
+// frame as EnvMan does in the world.
 public class MenuScene : MonoBehaviour
 {
     public Light m_dirLight;
+
+    private static readonly int s_sunDir = Shader.PropertyToID("_SunDir");
+    private static readonly int s_skyboxSunDir = Shader.PropertyToID("_SkyboxSunDir");
+    private static readonly int s_sunColor = Shader.PropertyToID("_SunColor");
+
+    private void Update()
+    {
+        if (m_dirLight == null) return;
+        Vector3 toSun = -m_dirLight.transform.forward;
+        Shader.SetGlobalVector(s_sunDir, new Vector4(toSun.x, toSun.y, toSun.z, 0f));
+        Shader.SetGlobalVector(s_skyboxSunDir, new Vector4(toSun.x, toSun.y, toSun.z, 0f));
+        Shader.SetGlobalColor(s_sunColor, m_dirLight.color);
+    }
 }
 
 public static class Utils

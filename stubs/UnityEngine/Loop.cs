@@ -88,8 +88,8 @@ namespace UnityEngine
 
     // The frame loop. Each Frame: Time advances; pressed keys show; Start then Update on active, enabled
     // MonoBehaviours; coroutines waiting on a frame or on time; LateUpdate; for each enabled
-    // camera Camera.onPreCull then Camera.onPostRender; coroutines waiting on WaitForEndOfFrame; objects given
-    // to Destroy go.
+    // camera Camera.onPreCull, Camera.onPostRender, then OnRenderImage on its enabled behaviours;
+    // coroutines waiting on WaitForEndOfFrame; objects given to Destroy go.
     public static class PlayerLoop
     {
         static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
@@ -134,6 +134,7 @@ namespace UnityEngine
                     if (cam == null || !cam.isActiveAndEnabled) continue;
                     Camera.onPreCull?.Invoke(cam);
                     Camera.onPostRender?.Invoke(cam);
+                    RenderImage(cam);
                 }
                 Canvas.ForceUpdateCanvases();
                 ResumeCoroutines(true);
@@ -171,6 +172,27 @@ namespace UnityEngine
             Cursor.Reset();
             SystemInfo.Reset();
             AfterReset?.Invoke();
+        }
+
+        // The camera's image effects in component order, each drawing from the last one's output
+        // into a temporary of the camera's size, the last one into the camera's target.
+        static void RenderImage(Camera cam)
+        {
+            var effects = new List<MonoBehaviour>();
+            foreach (MonoBehaviour mb in cam.GetComponents<MonoBehaviour>())
+            {
+                if (mb.isActiveAndEnabled && Messages.Find(mb.GetType(), "OnRenderImage", 2) != null) effects.Add(mb);
+            }
+            if (effects.Count == 0) return;
+            RenderTexture source = RenderTexture.GetTemporary(cam.pixelWidth, cam.pixelHeight, 24);
+            for (int i = 0; i < effects.Count; i++)
+            {
+                RenderTexture destination = i == effects.Count - 1
+                    ? cam.targetTexture : RenderTexture.GetTemporary(cam.pixelWidth, cam.pixelHeight, 24);
+                Messages.Send(effects[i], "OnRenderImage", source, destination);
+                RenderTexture.ReleaseTemporary(source);
+                source = destination;
+            }
         }
 
         static List<MonoBehaviour> Behaviours()

@@ -233,14 +233,15 @@ namespace UnityEngine
     {
         static readonly Dictionary<(Type, string), MethodInfo> s_cache = new Dictionary<(Type, string), MethodInfo>();
 
-        internal static MethodInfo Find(Type type, string message)
+        // A message takes `args` parameters (OnRenderImage two, the others none).
+        internal static MethodInfo Find(Type type, string message, int args = 0)
         {
             if (s_cache.TryGetValue((type, message), out MethodInfo found)) return found;
             for (Type t = type; t != null && t != typeof(Object); t = t.BaseType)
             {
                 foreach (MethodInfo m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (m.Name == message && m.GetParameters().Length == 0)
+                    if (m.Name == message && m.GetParameters().Length == args)
                     {
                         found = m;
                         break;
@@ -255,13 +256,13 @@ namespace UnityEngine
         internal static bool Has(Object target, string message) => Find(target.GetType(), message) != null;
 
         // Returns the IEnumerator a message gave back (a coroutine Start), else null.
-        internal static object Send(Object target, string message)
+        internal static object Send(Object target, string message, params object[] args)
         {
-            MethodInfo m = Find(target.GetType(), message);
+            MethodInfo m = Find(target.GetType(), message, args.Length);
             if (m == null) return null;
             try
             {
-                return m.Invoke(target, null);
+                return m.Invoke(target, args);
             }
             catch (TargetInvocationException e)
             {

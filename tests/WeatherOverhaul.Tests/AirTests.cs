@@ -204,9 +204,7 @@ public class AirTests : IDisposable
     public void ThePostProcessingFogIsOffWhileTheAirRunsAndBackAfter()
     {
         var host = Harness.InWorld();
-        var profile = new PostProcessingProfile();
-        profile.fog.enabled = true;
-        Camera.main.gameObject.AddComponent<PostProcessingBehaviour>().profile = profile;
+        var profile = Camera.main.GetComponent<PostProcessingBehaviour>().profile;
         host.Stand(0f, 0f);
         host.Frames(3);
         Assert.False(profile.fog.enabled);

@@ -181,12 +181,11 @@ public class SkyTests
     {
         var host = World();
         var other = new GameObject("Map camera", typeof(Camera));
-        var shafts = new[] { Camera.main.gameObject.AddComponent<SunShafts>(), other.AddComponent<SunShafts>() };
-        var render = AccessTools.Method(typeof(SunShafts), "OnRenderImage");
+        var shafts = new[] { Camera.main.GetComponent<SunShafts>(), other.AddComponent<SunShafts>() };
         var material = AccessTools.FieldRefAccess<SunShafts, Material>("sunShaftsMaterial");
-        foreach (var s in shafts) { s.sunShaftsShader = new Shader("Hidden/SunShaftsComposite"); s.simpleClearShader = new Shader("Hidden/SimpleClear"); }
+        shafts[1].sunShaftsShader = shafts[0].sunShaftsShader;
+        shafts[1].simpleClearShader = shafts[0].simpleClearShader;
         host.Frames(2);
-        foreach (var s in shafts) render.Invoke(s, new object[] { new RenderTexture(640, 360, 0), new RenderTexture(640, 360, 0) });
         Assert.True(material(shafts[0]).HasProperty("_ColorBuffer"));
         Assert.False(material(shafts[1]).HasProperty("_ColorBuffer"));
         host.Quit();
@@ -222,6 +221,10 @@ public class SkyTests
         Assert.False(Harness.Logged("[core] Air on ("));
         Assert.Equal("Sky (WeatherOverhaul night layer)", RenderSettings.skybox.name);
         Assert.Equal(-Mathf.Sin(3.6f * Mathf.Deg2Rad), sun.transform.forward.y, 4);
+        Assert.Equal(Mathf.Sin(3.6f * Mathf.Deg2Rad), Shader.GetGlobalVector("_WO_SunDir").y, 3);   // the scene gives the sky its sun
+        Entry<float>("Sky", "MainMenuSun").Value = 20f;
+        host.Frames(3);
+        Assert.Equal(Mathf.Sin(20f * Mathf.Deg2Rad), Shader.GetGlobalVector("_WO_SunDir").y, 3);
         RenderSettings.fogDensity = 0.05f;   // painted over while the menu shows
         Entry<bool>("Sky", "MainMenu").Value = false;
         host.Frames(2);
