@@ -231,12 +231,12 @@ namespace UnityEngine
     // Finds and calls the engine's messages (Awake, OnEnable, Update...) declared at any visibility.
     internal static class Messages
     {
-        static readonly Dictionary<(Type, string), MethodInfo> s_cache = new Dictionary<(Type, string), MethodInfo>();
+        static readonly Dictionary<(Type, string, int), MethodInfo> s_cache = new Dictionary<(Type, string, int), MethodInfo>();
 
         // A message takes `args` parameters (OnRenderImage two, the others none).
         internal static MethodInfo Find(Type type, string message, int args = 0)
         {
-            if (s_cache.TryGetValue((type, message), out MethodInfo found)) return found;
+            if (s_cache.TryGetValue((type, message, args), out MethodInfo found)) return found;
             for (Type t = type; t != null && t != typeof(Object); t = t.BaseType)
             {
                 foreach (MethodInfo m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -249,7 +249,7 @@ namespace UnityEngine
                 }
                 if (found != null) break;
             }
-            s_cache[(type, message)] = found;
+            s_cache[(type, message, args)] = found;
             return found;
         }
 
