@@ -23,10 +23,7 @@ namespace WeatherOverhaul
         }
 
         public override bool Equals(object o) { return o is HazeValues h && Equals(h); }
-        /// <summary>
-        /// Hash by the rounded distance only; values equal within tolerance may still hash apart
-        /// across an integer boundary.
-        /// </summary>
-        public override int GetHashCode() { return (int)NearHazeDistance; }
+        // One hash for all, since values equal within the tolerance may lie apart.
+        public override int GetHashCode() { return 0; }
     }
 }

@@ -35,7 +35,7 @@ namespace BrateRix.Shared
 
         public override int GetHashCode()
         {
-            return (int)NearHazeDistance;
+            return 0;
         }
     }
 }
