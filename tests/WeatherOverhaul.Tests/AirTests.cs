@@ -144,7 +144,10 @@ public class AirTests : IDisposable
         // The fog pass keeps the game's colour, with the game's share of it beside.
         var colour = Air("_WO_AirFogColor");
         Assert.Equal(0.35f, colour.w, 3);
-        Assert.True(colour.x > 0f);
+        // The game's fog, darker than the rim, is scaled by its luminance over the rim's.
+        var game = EnvManFogPatch.VanillaFog.linear;
+        float level = SkyExposure.Luminance(new Rgb(game.r, game.g, game.b)) / SkyExposure.Luminance(new Rgb(0.05f, 0.15f, 0.6f));
+        Assert.Equal(game.r * level, colour.x, 3);
         host.Quit();
     }
 

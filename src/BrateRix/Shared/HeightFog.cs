@@ -112,7 +112,7 @@ namespace BrateRix.Shared
                 return 1.0f;
             }
 
-            float scale = SkyFogScale(gameLum, ringLum);
+            float scale = SkyFogScale(ringLum, gameLum);
             // With a scale of 0.5, a share of 0.8 and own 0, the level is 0.5. With own 0.5 and a
             // share of 1, it is 0.75.
             return scale > 0f
