@@ -118,7 +118,7 @@ namespace WeatherOverhaul
                     p.Cirrus = 0.2f + 0.5f * Clamp01(fairType * 2f);
                     p.WindSpeed = 10f;
                     // Altocumulus only on the upper part of the fair range.
-                    p.Altocumulus = fairType > 0.55f ? 0.30f + 0.10f * Clamp01((fairType - 0.55f) / 0.30f) : 0F;
+                    p.Altocumulus = fairType * 2f > 0.55f ? 0.30f + 0.10f * Clamp01((fairType * 2f - 0.55f) / 0.30f) : 0F;
                     // Congestus at the low end of the fair range, fading out as cover rises.
                     p.Congestus = Clamp01((0.5f - fairType) / 0.2f) * (1f - Clamp01((cover - 0.3f) / 0.2f));
                     break;

@@ -271,9 +271,9 @@ internal static class CloudRegimes
                     // Cirrus runs from 0.2 to 0.7 and saturates once fair reaches 0.5.
                     p.Cirrus = 0.2f + (0.5f * Clamp01(fair * 2f));
                     p.WindSpeed = 10f;
-                    // Altocumulus steps from 0 to 0.3 as fair crosses 0.55, then climbs to 0.4 at
-                    // 0.85.
-                    p.Altocumulus = fair > 0.55f ? 0.3f + ((0.1f * Clamp01((fair - 0.55f) / 0.3f))) : 0f;
+                    // Altocumulus steps from 0 to 0.3 as fair crosses 0.275, then climbs to 0.4 at
+                    // 0.425.
+                    p.Altocumulus = fair * 2f > 0.55f ? 0.3f + ((0.1f * Clamp01((fair * 2f - 0.55f) / 0.3f))) : 0f;
                     // Congestus is full for fair at or below 0.3 and gone at 0.5. It also fades
                     // out as main goes from 0.3 to 0.5.
                     p.Congestus = Clamp01((0.5f - fair) / 0.2f) * (1f - Clamp01((main - 0.3f) / 0.2f));

@@ -135,6 +135,23 @@ public class SkyTests
     }
 
     [Fact]
+    public void AFairDayInTheUpperFairRangeCarriesAltocumulus()
+    {
+        var host = World();
+        WeatherDiagnostics.SnapTransitions = true;
+        try
+        {
+            // The world's first clear day is broken, its second fair and high in the fair strip.
+            Natural(host, "Clear");
+            Natural(host, "Clear");
+            Assert.Equal("Fair", WeatherDiagnostics.CloudRegimeName);
+            Assert.True(Shader.GetGlobalVector("_WO_Altocumulus").x > 0f);
+        }
+        finally { WeatherDiagnostics.SnapTransitions = false; }
+        host.Quit();
+    }
+
+    [Fact]
     public void AFrontApproachesBeforeTheGameChangesTheWeatherAndBlendsItsLight()
     {
         var host = World();
