@@ -125,9 +125,10 @@ internal sealed class SkyTintPair
 	public static void Solve (Rgb needT, Rgb needA, float wT, float wA, out Rgb toward, out Rgb away, bool smooth = true)
 	{
 		var wD = wT - wA;
+		var sep = System.Math.Abs(wD);
 		var both = new Rgb((needT.R + needA.R) * .5f, (needT.G + needA.G) * .5f, (needT.B + needA.B) * .5f);
 		// Written as a negated comparison so a NaN separation also falls back to the average.
-		if (!(wD > MinSeparation))
+		if (!(sep > MinSeparation))
 		{
 			toward = away = SkyTint.ClampGains(both);
 			return;
@@ -135,7 +136,7 @@ internal sealed class SkyTintPair
 
 		// Example: at a separation of 0.35 the exact split is half blended in; from 0.5 on it is
 		// served in full.
-		var crossing = smooth ? System.Math.Min(1f, (wD - MinSeparation) / 0.3f) : 1f;
+		var crossing = smooth ? System.Math.Min(1f, (sep - MinSeparation) / 0.3f) : 1f;
 		var earnT = new Rgb(ExcessFor(needT.R, needA.R, wT, wA, wD), ExcessFor(needT.G, needA.G, wT, wA, wD), ExcessFor(needT.B, needA.B, wT, wA, wD));
 		var earnA = new Rgb(ExcessAway(needT.R, needA.R, wT, wA, wD), ExcessAway(needT.G, needA.G, wT, wA, wD), ExcessAway(needT.B, needA.B, wT, wA, wD));
 
@@ -149,7 +150,7 @@ internal sealed class SkyTintPair
 
 	/// <summary>
 	/// Solves the pair of blend equations for the toward leg; the division is safe here because wD
-	/// is above MinSeparation.
+	/// is more than MinSeparation away from zero.
 	/// </summary>
 	static float ExcessFor (float need, float needOther, float wT, float wA, float wD) =>
 		((1 - wA) * need - (1 - wT) * needOther) / wD;
