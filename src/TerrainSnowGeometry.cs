@@ -970,7 +970,7 @@ namespace WeatherOverhaul
                 b.Colors[used] = new Color(0f, tile.Biome[index], 0f, tile.NativeSlope[index]);
 
                 // The tangent lies along +X projected onto the surface. The W sign is always 1.
-                Vector3 tangent = Vector3.Cross(Vector3.forward, b.Normals[used]);
+                Vector3 tangent = Vector3.Cross(b.Normals[used], Vector3.forward);
                 tangent.Normalize();
                 b.Tangents[used] = new Vector4(tangent.x, tangent.y, tangent.z, 1f);
                 if (used % 256 == 0) yield return null;

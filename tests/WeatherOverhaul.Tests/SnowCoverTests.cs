@@ -54,6 +54,8 @@ public class SnowCoverTests
         Assert.Equal("WeatherOverhaul snow Heightmap", cover.sharedMaterial.name);
         Assert.Equal(1f, cover.sharedMaterial.GetFloat("_Terrain"));
         Assert.Same(chunk.m_material, chunk.GetComponent<MeshRenderer>().sharedMaterial);
+        // The tangents run along the texture's U, which grows along +X.
+        Assert.All(cover.GetComponent<MeshFilter>().sharedMesh.tangents, t => Assert.True(t.x > 0f));
         // The meadow chunks by the spawn (vertex green 0) get none.
         Assert.Null(host.World.transform.Find("Heightmap 0,0").Find(Cover));
         var p = chunk.transform.position + new Vector3(3.3f, 0f, -5.6f);
