@@ -1,5 +1,5 @@
-// Job 11 (our snow, our rain, rain glow, steam over fires, world changes, ground drift) and the
-// PrecipitationSurface providers of job 18, driven through the plug-in started on the stand-in host.
+// The precipitation (our snow, our rain, rain glow, steam over fires, world changes, ground drift) and
+// the PrecipitationSurface providers, driven through the plug-in started on the stand-in host.
 using System;
 using System.Collections.Generic;
 using System.Linq;

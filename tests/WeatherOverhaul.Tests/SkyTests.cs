@@ -1,4 +1,4 @@
-// The sky and the clouds (issue 3): the physical sky layer, its exposure and colour match, the SetEnv
+// The sky and the clouds: the physical sky layer, its exposure and colour match, the SetEnv
 // lighting patches, the sun shafts, the clouds with their fronts and flashes, the moon, the title screen.
 using System;
 using System.Collections.Generic;
