@@ -144,8 +144,8 @@ internal sealed class SkyTintPair
 		// pair and moves each towards the colour the other wants. Built on the sum's direction each
 		// carries the same chromatic response as the Sun, so whatever holds the Sun's response
 		// against the game holds the sky's as well.
-		toward = SkyTint.ClampGains(Mix(both, earnT, (float)crossing));
-		away = SkyTint.ClampGains(Mix(both, earnA, (float)crossing));
+		toward = SkyTint.ClampGains(Mix(both, earnT, crossing));
+		away = SkyTint.ClampGains(Mix(both, earnA, crossing));
 	}
 
 	/// <summary>

@@ -238,8 +238,8 @@ namespace WeatherOverhaul
             // This is a deterministic integer hash of the lattice corner. The low 24 bits are
             // scaled into [0, 1].
             uint value = unchecked((uint)(x * unchecked((int)0x8DA6B343) ^ z * unchecked((int)0xD8163841) ^ unchecked((int)0xCB1AB31F)));
-            value = (value ^ (value >> 16)) * unchecked((uint)(int)0x7FEB352D);
-            value = (value ^ (value >> 15)) * unchecked((uint)(int)0x846CA68B);
+            value = (value ^ (value >> 16)) * 0x7FEB352Du;
+            value = (value ^ (value >> 15)) * 0x846CA68Bu;
             return (float)((value ^ (value >> 16)) & 0xFFFFFF) / 16777215f;
         }
 

@@ -875,7 +875,7 @@ internal sealed class WindowShell
     /// </summary>
     private (Vector2, Vector2, Vector2, float) Fit(Vector2 size, Vector2 at)
     {
-        var screen = (Vector2)((RectTransform)Root.transform).rect.size;
+        var screen = ((RectTransform)Root.transform).rect.size;
         // A canvas with no size yet, as on a first frame, is taken as one the window's own default
         // size.
         if (screen.x < 1f || screen.y < 1f) screen = new Vector2(Width, Height);
