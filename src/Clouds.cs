@@ -234,9 +234,8 @@ internal static class CloudRegimes
         }
 
         CloudRegime regime = Classify(environment, rain, snow, fog, in v);
-        // The 0.5 cutoff equals GameCloudsFrom, so a promoted day's GameCover starts at exactly
-        // zero.
-        if (regime == CloudRegime.Fair && gameClouds >= 0.5f)
+        // The cutoff is GameCloudsFrom, so a promoted day's GameCover starts at exactly zero.
+        if (regime == CloudRegime.Fair && gameClouds >= GameCloudsFrom)
         {
             return CloudRegime.Broken;
         }

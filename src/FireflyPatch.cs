@@ -204,8 +204,7 @@ namespace WeatherOverhaul
 
                 // A player that runs into a fly, or attacks next to it, scares it.
                 Vector3 away = fi.Pos - player;
-                // This compares with a literal 5 rather than ScareSpeed.
-                if (away.sqrMagnitude < ScareRadius * ScareRadius && (playerSpeed > 5f || attacking))
+                if (away.sqrMagnitude < ScareRadius * ScareRadius && (playerSpeed > ScareSpeed || attacking))
                 {
                     if (fi.Scared <= 0f) Startles++;
                     fi.Scared = UnityEngine.Random.Range(4f, 7f);

@@ -59,7 +59,7 @@ internal sealed class SkyConfig
         SkyBrightness = ConfigLayout.BindListed(cfg, S, "SkyBrightness", SkyBrightnessDefault,
             new ConfigDescription("Brightness of the daylight sky against the game's own sky, and of the light it casts on the land.",
                 new AcceptableValueRange<float>(0f, 4f)));
-        NightBrightness = ConfigLayout.BindListed(cfg, S, "NightBrightness", 1.0f,
+        NightBrightness = ConfigLayout.BindListed(cfg, S, "NightBrightness", NightBrightnessDefault,
             new ConfigDescription("Brightness of the moonlit night sky against the game's own night sky, and of the light it casts on the land (the water mirrors the sky, so the two go together).",
                 new AcceptableValueRange<float>(0f, 4f)));
         VanillaSkyColour = ConfigLayout.BindListed(cfg, S, "VanillaSkyColour", 1.0f,
