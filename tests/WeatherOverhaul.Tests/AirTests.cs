@@ -136,7 +136,8 @@ public class AirTests : IDisposable
         Assert.Equal(EnvManFogPatch.VanillaFog, RenderSettings.fogColor);
         // The graphics card's part: the fog sky drawn a deep blue all over.
         var sky = Resources.FindObjectsOfTypeAll<RenderTexture>().Single(t => t.name == "WeatherOverhaul fog sky");
-        sky.Drawn = Enumerable.Range(0, sky.width * sky.height * 4).Select(i => (i % 4) switch { 0 => 0.05f, 1 => 0.15f, 2 => 0.6f, _ => 1f }).ToArray();
+        var blue = new Rgb(0.05f, 0.15f, 0.6f);
+        sky.Drawn = Enumerable.Range(0, sky.width * sky.height * 4).Select(i => (i % 4) switch { 0 => blue.R, 1 => blue.G, 2 => blue.B, _ => 1f }).ToArray();
         host.Frames(60);
         var fog = RenderSettings.fogColor;
         Assert.True(fog.b > fog.r + 0.1f, $"fog {fog}");
@@ -146,7 +147,7 @@ public class AirTests : IDisposable
         Assert.Equal(0.35f, colour.w, 3);
         // The game's fog, darker than the rim, is scaled by its luminance over the rim's.
         var game = EnvManFogPatch.VanillaFog.linear;
-        float level = SkyExposure.Luminance(new Rgb(game.r, game.g, game.b)) / SkyExposure.Luminance(new Rgb(0.05f, 0.15f, 0.6f));
+        float level = SkyExposure.Luminance(new Rgb(game.r, game.g, game.b)) / SkyExposure.Luminance(blue);
         Assert.Equal(game.r * level, colour.x, 3);
         host.Quit();
     }
